@@ -1,0 +1,54 @@
+using SelneVio.Audio.Abstractions;
+using SelneVio.Softphone.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace SelneVio.Softphone;
+
+public sealed class SoftphoneEngineOptions
+{
+    /// <summary>
+    /// Receives each callback to run, so the caller chooses the thread state changes are applied
+    /// on.
+    /// </summary>
+    public required Action<Action> Dispatch { get; init; }
+    public SoftphoneBranding Branding { get; init; } = SoftphoneBranding.Default;
+    public SettingsStore? Store { get; init; }
+    public IClientHostFactory? HostFactory { get; init; }
+    public TimeSpan AutoAnswerDelay { get; init; } = TimeSpan.FromSeconds(1);
+    public TimeSpan EndedCallLinger { get; init; } = TimeSpan.FromSeconds(3);
+}
+
+public sealed class AccountStatus : ObservableObject
+{
+    private RegistrationState _state = RegistrationState.Unregistered;
+    private string _stateText = "Not registered";
+
+    internal AccountStatus(AccountSettings account)
+    {
+        Id = account.Id;
+        Label = account.DisplayLabel;
+        // Built once from the account at creation; later edits to the account are not reflected
+        // here.
+        Uri = account.Username + "@" + account.Domain;
+    }
+
+    public string Id { get; }
+    public string Label { get; }
+    public string Uri { get; }
+
+    public RegistrationState State
+    {
+        get => _state;
+        // IsRegistered is derived from State, so its change notice is raised only when State
+        // actually changes.
+        internal set { if (Set(ref _state, value)) Raise(nameof(IsRegistered)); }
+    }
+
+    public bool IsRegistered => State == RegistrationState.Registered;
+
+    public string StateText
+    {
+        get => _stateText;
+        internal set => Set(ref _stateText, value);
+    }
+}
