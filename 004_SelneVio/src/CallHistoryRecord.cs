@@ -13,8 +13,8 @@ namespace SelneVio;
 /// <param name="RemoteParty">Remote SIP identity (URI) of the other party.</param>
 /// <param name="StartedAt">Wall-clock when the call first reported its <see cref="CallState.Ringing"/>/<see cref="CallState.Dialing"/> state.</param>
 /// <param name="AnsweredAt">Wall-clock when the call first reported <see cref="CallState.Active"/>; <c>null</c> if never answered.</param>
-/// <param name="EndedAt">Wall-clock when the call reached <see cref="CallState.Ended"/>.</param>
-/// <param name="FinalState">Terminal state, always <see cref="CallState.Ended"/> for a completed call.</param>
+/// <param name="EndedAt">Wall-clock when the call reached <see cref="CallState.Terminated"/>.</param>
+/// <param name="FinalState">Terminal state, always <see cref="CallState.Terminated"/> for a completed call.</param>
 /// <param name="TerminationReason">Reason the call ended; <c>null</c> if the driver did not provide one.</param>
 /// <param name="Timeline">Full lifecycle timeline; first entry is the initial <see cref="CallState.Ringing"/>/<see cref="CallState.Dialing"/> transition.</param>
 /// <param name="Stats">Aggregated media statistics — the last rolled-up snapshot at end-of-call.</param>

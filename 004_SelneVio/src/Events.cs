@@ -69,3 +69,13 @@ public sealed class SipTraceEventArgs(string message) : EventArgs
 {
     public string Message { get; } = message;
 }
+
+/// <summary>
+/// Raised by an audio session whose device disappeared; DeviceId names the lost device.
+/// </summary>
+public sealed class AudioDeviceLostEventArgs(string? deviceId, string reason) : EventArgs
+{
+    public string? DeviceId { get; } = deviceId;
+
+    public string Reason { get; } = reason;
+}

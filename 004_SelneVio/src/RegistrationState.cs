@@ -30,5 +30,8 @@ public enum TerminationReason
     Cancelled,
     TransportError,
     ProtocolError,
-    Timeout
+    Timeout,
+    /// <summary>The call's media could not be set up or could not go on.</summary>
+    MediaFailed,
+    Failed
 }

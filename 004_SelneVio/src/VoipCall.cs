@@ -21,7 +21,11 @@ internal sealed class VoipCall : IVoipCall
     private DateTimeOffset? _answeredAt;
     private DateTimeOffset? _endedAt;
     private TerminationReason? _terminationReason;
-    private MediaStats _stats = new();
+    private MediaStats _stats = new()
+    {
+        PacketsSent = 0, PacketsReceived = 0, PacketsLost = 0, BytesSent = 0, BytesReceived = 0, DroppedFrames = 0, JitterMilliseconds = 0,
+        RoundTripMilliseconds = null, BitrateInKbps = 0, BitrateOutKbps = 0, Codec = null, IsEncrypted = false, NoInboundMedia = false, Timestamp = default
+    };
     private bool _muted;
     private bool _remoteHeld;
     private PlaybackOptions? _playback;
@@ -285,10 +289,10 @@ internal sealed class VoipCall : IVoipCall
     {
         if (CallStateMachine.IsTerminal(State)) return;
         var reason = State is CallState.OutgoingTrying or CallState.OutgoingRinging
-            ? TerminationReason.Cancelled : TerminationReason.LocalHangup;
+            ? TerminationReason.Cancelled : TerminationReason.Local;
         // The call is marked terminated before the hangup is sent, so a failing or cancelled send
         // still leaves the call ended. A call that was dialled but not answered counts as
-        // Cancelled, not LocalHangup.
+        // Cancelled, not Local.
         Transition(new(CallState.Terminated, "Local hangup", reason));
         await _session.HangupAsync(ct).ConfigureAwait(false);
     }, cancellationToken);

@@ -321,7 +321,7 @@ public sealed class SqliteCallHistoryStore : ICallHistoryStore, IAsyncDisposable
     private static DateTimeOffset Utc(long ticks) => new(ticks, TimeSpan.Zero);
 
     /// <summary>
-    /// Only finished calls (Ended or Failed) with defined enum values are accepted. Timestamps must
+    /// Only finished calls (Terminated or Failed) with defined enum values are accepted. Timestamps must
     /// satisfy StartedAt &lt;= AnsweredAt &lt;= EndedAt, with AnsweredAt optional and EndedAt &gt;=
     /// StartedAt.
     /// </summary>
@@ -337,7 +337,7 @@ public sealed class SqliteCallHistoryStore : ICallHistoryStore, IAsyncDisposable
         {
             throw new ArgumentException("Call history contains an unknown enum value.", nameof(record));
         }
-        if (record.FinalState is not (CallState.Ended or CallState.Failed))
+        if (record.FinalState is not (CallState.Terminated or CallState.Failed))
         {
             throw new ArgumentException("Only completed calls can be saved to history.", nameof(record));
         }

@@ -29,8 +29,8 @@ public sealed class WindowsAudioBackend : IAudioDeviceBackend
             {
                 using var enumerator = new MMDeviceEnumerator();
                 var devices = new List<AudioDeviceInfo>();
-                AddDevices(DataFlow.Capture, AudioDeviceKind.Input);
-                AddDevices(DataFlow.Render, AudioDeviceKind.Output);
+                AddDevices(DataFlow.Capture, AudioDeviceKind.Capture);
+                AddDevices(DataFlow.Render, AudioDeviceKind.Playback);
                 return devices.AsReadOnly();
 
                 void AddDevices(DataFlow flow, AudioDeviceKind kind)
