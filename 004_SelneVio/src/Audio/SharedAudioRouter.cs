@@ -191,6 +191,7 @@ internal sealed class SharedAudioRouter : IAudioDeviceBackend, IAsyncDisposable
         var period = TimeSpan.FromMilliseconds(format.FrameDurationMs);
         // For example, 48000 Hz for 20 ms is 960 samples.
         var frameSamples = format.SampleRate * format.FrameDurationMs / 1000;
+        var silence = new short[frameSamples];
         using var timer = new PeriodicTimer(period, _clock);
         var started = _clock.GetTimestamp();
         long mixed = 0;
@@ -202,7 +203,7 @@ internal sealed class SharedAudioRouter : IAudioDeviceBackend, IAsyncDisposable
                 // frame the clock says is due, not just one.
                 var due = (long)(_clock.GetElapsedTime(started) / period);
                 mixed = Math.Max(mixed, due - MaxCatchUpFrames);
-                for (; mixed < due; mixed++) await MixFrameAsync(frameSamples).ConfigureAwait(false);
+                for (; mixed < due; mixed++) await MixFrameAsync(silence).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }
@@ -210,9 +211,11 @@ internal sealed class SharedAudioRouter : IAudioDeviceBackend, IAsyncDisposable
 
     /// <summary>
     /// One frame: every call's received audio to the device, and to each call the device capture, plus, for a
-    /// conference member, what the other members received.
+    /// conference member, what the other members received. Every call gets a frame on every tick, silence if
+    /// nothing else, because a call's media sends one packet per captured frame: the tick, not the device,
+    /// keeps the calls (and their prompts) going while the device is late, switched or lost.
     /// </summary>
-    private async ValueTask MixFrameAsync(int frameSamples)
+    private async ValueTask MixFrameAsync(ReadOnlyMemory<short> silence)
     {
         CallSession[] sessions;
         bool[] members;
@@ -223,7 +226,7 @@ internal sealed class SharedAudioRouter : IAudioDeviceBackend, IAsyncDisposable
             members = sessions.Select(s => s.CallId is { } id && _conference.Contains(id)).ToArray();
             device = _device?.Session;
         }
-        var received = sessions.Select(s => s.TakePlayed(frameSamples)).ToArray();
+        var received = sessions.Select(s => s.TakePlayed(silence.Length)).ToArray();
         // Not a conditional with null: ReadOnlyMemory's conversion from arrays would turn that null into an
         // empty frame rather than no frame.
         ReadOnlyMemory<short>? captured = null;
@@ -238,7 +241,7 @@ internal sealed class SharedAudioRouter : IAudioDeviceBackend, IAsyncDisposable
         for (int i = 0; i < sessions.Length; i++)
         {
             var heard = received.Where((_, j) => members[i] && members[j] && j != i).Append(captured);
-            if (Mix(heard) is { } input) sessions[i].Deliver(input);
+            sessions[i].Deliver(Mix(heard) ?? silence);
         }
     }
 

@@ -60,7 +60,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         _audioBackend = audioBackend;
         _proxy = proxy;
         CallId = Guid.NewGuid().ToString("N");
-        Direction = CallDirection.Outbound;
+        Direction = CallDirection.Outgoing;
         LocalParty = account.SipUri;
         RemoteParty = destination;
         Headers = new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(
@@ -83,7 +83,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         _adapterOptions = adapterOptions;
         _audioBackend = audioBackend;
         CallId = invite.Header.CallId;
-        Direction = CallDirection.Inbound;
+        Direction = CallDirection.Incoming;
         LocalParty = account.SipUri;
         RemoteParty = invite.Header.From.FromURI.ToString();
         var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -114,16 +114,16 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
 
     private void HookEvents()
     {
-        _agent.ClientCallTrying += (_, response) => Change(CallState.Trying, "Remote SIP endpoint is processing INVITE.", status: response.StatusCode);
-        _agent.ClientCallRinging += (_, response) => Change(CallState.Ringing, "Remote SIP endpoint is ringing.", status: response.StatusCode);
+        _agent.ClientCallTrying += (_, response) => Change(CallState.OutgoingTrying, "Remote SIP endpoint is processing INVITE.", status: response.StatusCode);
+        _agent.ClientCallRinging += (_, response) => Change(CallState.OutgoingRinging, "Remote SIP endpoint is ringing.", status: response.StatusCode);
         // An answer can arrive after a local hangup or cancel has already ended the call. In that
-        // case the new dialog is torn down at once instead of reporting Connected.
+        // case the new dialog is torn down at once instead of reporting Active.
         _agent.ClientCallAnswered += (_, response) =>
         {
             lock (_stateLock)
                 if (_ended) { _agent.Hangup(); return; }
             _media?.AllowAudio();
-            Change(CallState.Connected, "SIP call answered and media negotiated.", status: response.StatusCode);
+            Change(CallState.Active, "SIP call answered and media negotiated.", status: response.StatusCode);
         };
         _agent.ClientCallFailed += (_, reason, response) =>
         {
@@ -133,29 +133,30 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             var termination = status switch
             {
                 486 or 600 => TerminationReason.Busy,
-                603 => TerminationReason.Rejected,
+                603 => TerminationReason.Declined,
                 408 => TerminationReason.NoAnswer,
-                480 => TerminationReason.Unavailable,
+                480 => TerminationReason.NoAnswer,
                 487 => TerminationReason.Cancelled,
                 null => TerminationReason.MediaFailed,
                 _ => TerminationReason.Failed
             };
             // Busy, decline, unavailable and cancelled are normal endings and are reported as
-            // Completed. Other final statuses, and failures without a response, count as Failed.
-            End(status is 480 or 486 or 487 or 600 or 603 ? CallState.Completed : CallState.Failed, "SIP INVITE failed.", termination, status);
+            // Terminated. Other final statuses, and failures without a response, count as Failed.
+            End(status is 480 or 486 or 487 or 600 or 603 ? CallState.Terminated : CallState.Failed, "SIP INVITE failed.", termination, status);
         };
-        _agent.OnCallHungup += _ => End(CallState.Completed, "Remote SIP endpoint ended the call.", TerminationReason.RemoteHangup);
-        _agent.ServerCallCancelled += (_, _) => End(CallState.Completed, "Remote SIP endpoint cancelled INVITE.", TerminationReason.Cancelled, 487);
+        _agent.OnCallHungup += _ => End(CallState.Terminated, "Remote SIP endpoint ended the call.", TerminationReason.Remote);
+        _agent.ServerCallCancelled += (_, _) => End(CallState.Terminated, "Remote SIP endpoint cancelled INVITE.", TerminationReason.Cancelled, 487);
         _agent.ServerCallRingTimeout += _ => End(CallState.Failed, "SIP answer was not acknowledged.", TerminationReason.NoAnswer);
         _agent.RemotePutOnHold += () =>
-            Change(_agent.IsOnLocalHold ? CallState.BothHeld : CallState.RemoteHeld,
+            Change(_agent.IsOnLocalHold ? CallState.LocalHeld : CallState.RemoteHeld,
                 "Remote endpoint placed the call on hold.", remoteHeld: true);
         _agent.RemoteTookOffHold += () =>
-            Change(_agent.IsOnLocalHold ? CallState.BothHeld : CallState.Connected,
+            Change(_agent.IsOnLocalHold ? CallState.LocalHeld : CallState.Active,
                 "Remote endpoint resumed media.", remoteHeld: false);
         _agent.OnRtpEvent += ReceiveDtmf;
-        // Incoming REFER requests are always refused by this session.
-        _agent.OnTransferRequested += static (_, _) => false;
+        // Incoming REFER requests are accepted: the user agent calls the transfer target in place of
+        // the referring party.
+        _agent.OnTransferRequested += static (_, _) => true;
         // The NOTIFY body is a SIP status line such as "SIP/2.0 200 OK". Only final statuses (200
         // and above) complete the transfer wait; provisional ones like 100 are ignored.
         _agent.OnTransferNotify += body =>
@@ -208,20 +209,20 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
     {
         if (_media is not null) return;
         var mediaPolicy = _options.Srtp ?? _clientOptions.Media.Srtp;
-        // SDES carries the SRTP keys in clear SDP, so Mandatory needs TLS on the account. For
+        // SDES carries the SRTP keys in clear SDP, so Required needs TLS on the account. For
         // inbound calls it also needs TLS on the socket the INVITE actually arrived on.
-        if (mediaPolicy == SrtpPolicy.Mandatory &&
+        if (mediaPolicy == SrtpPolicy.Required &&
             (_account.Transport != SipTransport.Tls ||
-             (Direction == CallDirection.Inbound && _invite?.LocalSIPEndPoint.Protocol != SIPProtocolsEnum.tls)))
+             (Direction == CallDirection.Incoming && _invite?.LocalSIPEndPoint.Protocol != SIPProtocolsEnum.tls)))
             throw new VoipConfigurationException("SDES SRTP requires TLS signalling to protect its SDP encryption keys.");
-        var secure = mediaPolicy == SrtpPolicy.Mandatory;
+        var secure = mediaPolicy == SrtpPolicy.Required;
         // With Optional SRTP on an inbound call, encryption follows the offer: any audio stream
         // using RTP/SAVP turns it on.
-        if (Direction == CallDirection.Inbound && mediaPolicy == SrtpPolicy.Optional &&
+        if (Direction == CallDirection.Incoming && mediaPolicy == SrtpPolicy.Optional &&
             !string.IsNullOrWhiteSpace(_invite?.Body))
             secure = SDP.ParseSDPDescription(_invite.Body).Media.Any(media => media.Media == SDPMediaTypesEnum.audio && media.Transport == "RTP/SAVP");
         _media = new SipsorceryMediaSession(_options.Codecs ?? _clientOptions.Media.Codecs, secure, _clientOptions, _adapterOptions,
-            _audioBackend, _options.AllowEarlyMedia, Direction == CallDirection.Inbound, CallId);
+            _audioBackend, _options.AllowEarlyMedia, Direction == CallDirection.Incoming, CallId);
         // The peer address is resolved before media starts so the media session knows the
         // signalling peer's address.
         _media.SignallingPeer = await SignallingPeerAsync(cancellationToken).ConfigureAwait(false);
@@ -232,7 +233,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
 
     private async Task<System.Net.IPAddress?> SignallingPeerAsync(CancellationToken cancellationToken)
     {
-        if (Direction == CallDirection.Inbound)
+        if (Direction == CallDirection.Incoming)
             return _invite?.RemoteSIPEndPoint?.Address;
         if (_proxy is not null) return _proxy.Address;
         try
@@ -257,7 +258,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         try
         {
             // A session places at most one INVITE, and only outbound sessions may dial.
-            if (_begun || Direction != CallDirection.Outbound) throw new VoipInvalidStateException("This call cannot start another INVITE.");
+            if (_begun || Direction != CallDirection.Outgoing) throw new VoipInvalidStateException("This call cannot start another INVITE.");
             EnsureNotEnded();
             _begun = true;
             await PrepareMediaAsync(cancellationToken).ConfigureAwait(false);
@@ -268,7 +269,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
                 Headers.Select(header => header.Key + ": " + header.Value).ToList(),
                 _account.AuthenticationUsername ?? _account.Username,
                 SIPCallDirection.Out, "application/sdp", null, _adapterOptions.PublicMediaAddress) { CallId = CallId };
-            Change(CallState.Trying, "Sending SIP INVITE.");
+            Change(CallState.OutgoingTrying, "Sending SIP INVITE.");
             // The ring timeout is rounded up to whole seconds. For example, 2.1 s becomes 3.
             await _agent.InitiateCallAsync(call, _media, (int)Math.Ceiling(_options.RingTimeout.TotalSeconds)).WaitAsync(cancellationToken).ConfigureAwait(false);
             // Remote failure events may already have ended the call during the INVITE, and that is
@@ -277,10 +278,10 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
-            // Cancellation sends CANCEL for the pending INVITE and ends the call as Completed
+            // Cancellation sends CANCEL for the pending INVITE and ends the call as Terminated
             // before rethrowing.
             _agent.Cancel();
-            End(CallState.Completed, "Dial cancelled.", TerminationReason.Cancelled);
+            End(CallState.Terminated, "Dial cancelled.", TerminationReason.Cancelled);
             throw;
         }
         catch (Exception)
@@ -313,7 +314,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
                 // The answer keeps running after cancellation. If it still succeeds, the watcher
                 // hangs up so no dialog is left established.
                 _ = ObserveCancelledAnswerAsync(answerTask);
-                End(CallState.Completed, "Answer cancelled.", TerminationReason.Cancelled);
+                End(CallState.Terminated, "Answer cancelled.", TerminationReason.Cancelled);
                 throw;
             }
             if (!answered)
@@ -322,11 +323,11 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             // the new dialog is dropped at once.
             if (_ended) { _agent.Hangup(); return; }
             _media!.AllowAudio();
-            Change(CallState.Connected, "Incoming SIP call answered.", status: 200);
+            Change(CallState.Active, "Incoming SIP call answered.", status: 200);
         }
         catch (OperationCanceledException)
         {
-            // Cancellation was already recorded as Completed above. It must not fall into the
+            // Cancellation was already recorded as Terminated above. It must not fall into the
             // Failed handler below.
             throw;
         }
@@ -361,7 +362,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         // The status code is cast without a range check, so the caller chooses the exact SIP final
         // response.
         _server.Reject((SIPResponseStatusCodesEnum)statusCode, reason);
-        End(CallState.Completed, reason, statusCode == 480 ? TerminationReason.Unavailable : statusCode == 486 ? TerminationReason.Busy : TerminationReason.Rejected, statusCode);
+        End(CallState.Terminated, reason, statusCode == 480 ? TerminationReason.NoAnswer : statusCode == 486 ? TerminationReason.Busy : TerminationReason.Declined, statusCode);
         return Task.CompletedTask;
     }
 
@@ -377,9 +378,9 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             var established = _agent.IsCallActive;
             // The state is ended before any signalling. Answer or dial paths that finish later
             // then see the ended state and hang up.
-            End(CallState.Completed,
+            End(CallState.Terminated,
                 established ? "Local user ended the call." : "Local user cancelled the call.",
-                established ? TerminationReason.LocalHangup : TerminationReason.Cancelled);
+                established ? TerminationReason.Local : TerminationReason.Cancelled);
             if (established) _agent.Hangup();
             else if (_server is { IsUASAnswered: false }) _server.Reject(SIPResponseStatusCodesEnum.Decline, "Declined");
             else if (_begun) _agent.Cancel();
@@ -399,7 +400,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             if (!response.IsSuccessStatusCode)
                 throw new SelneVioException("The remote endpoint rejected the hold re-INVITE.", response.StatusCode);
             _media?.SetHeld(hold);
-            Change(hold ? CallState.BothHeld : _agent.IsOnRemoteHold ? CallState.RemoteHeld : CallState.Connected,
+            Change(hold ? CallState.LocalHeld : _agent.IsOnRemoteHold ? CallState.RemoteHeld : CallState.Active,
                 hold ? "Local hold accepted." : "Media resumed.", remoteHeld: _agent.IsOnRemoteHold);
         }
         catch
@@ -469,7 +470,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         foreach (var digit in digits)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (mode == DtmfMode.Rfc2833)
+            if (mode == DtmfMode.RtpEvent)
             {
                 // A negative payload ID means telephone-event was not negotiated. A null stream
                 // skips this check.
@@ -649,9 +650,9 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
 
     private CallState EstablishedState => _agent.IsOnLocalHold switch
     {
-        true => CallState.BothHeld,
+        true => CallState.LocalHeld,
         false when _agent.IsOnRemoteHold => CallState.RemoteHeld,
-        _ => CallState.Connected
+        _ => CallState.Active
     };
 
     private void Change(CallState state, string reason, TerminationReason? termination = null, int? status = null, bool? remoteHeld = null)

@@ -95,9 +95,9 @@ public sealed class SipsorceryOptions
 			!IceServers.Any(server => !server.IsTurn))
 			throw new ArgumentException("STUN media NAT traversal needs at least one stun: server in IceServers.",
 				nameof(IceServers));
-		// A fixed PublicMediaAddress is only allowed with traversal Off, so a configured address
+		// A fixed PublicMediaAddress is only allowed with traversal Disabled, so a configured address
 		// and a discovered one never compete.
-		if (MediaNatTraversal != MediaNatTraversal.Off && PublicMediaAddress is not null)
+		if (MediaNatTraversal != MediaNatTraversal.Disabled && PublicMediaAddress is not null)
 			throw new ArgumentException(
 				"PublicMediaAddress cannot be combined with STUN or ICE, which discover the public address.",
 				nameof(PublicMediaAddress));

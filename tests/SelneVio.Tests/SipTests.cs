@@ -1,0 +1,186 @@
+namespace SelneVio.Tests;
+
+/// <summary>The SDK's SIP side: SDK clients on 127.0.0.1 that register, call and answer each other.</summary>
+public class SipTests
+{
+    /// <summary>A dials B and B answers; both calls Active.</summary>
+    private static async Task<(IVoipCall A, IVoipCall B)> ConnectAsync(Phone a, Phone b)
+    {
+        var incoming = b.NextIncomingAsync();
+        var callA = await a.Client.DialAsync(b.Uri);
+        var callB = await incoming;
+        await callB.AcceptAsync();
+        await callA.StateAsync(CallState.Active);
+        await callB.StateAsync(CallState.Active);
+        return (callA, callB);
+    }
+
+    [Fact]
+    public async Task AccountRegistersAndUnregisters()
+    {
+        await using var a = await SdkHarness.StartAsync("reg");
+        var unregistered = SdkHarness.Next<RegistrationStateEventArgs>(h => a.Client.RegistrationStateChanged += h);
+        await a.Client.UnregisterAsync("default");
+        Assert.Equal(RegistrationState.Unregistered, (await unregistered).State);
+    }
+
+    [Fact]
+    public async Task CallIsAnsweredAndHangupEndsBothSides()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        var (callA, callB) = await ConnectAsync(a, b);
+        Assert.Equal((CallDirection.Outgoing, CallDirection.Incoming), (callA.Direction, callB.Direction));
+        var (endA, endB) = (a.NextEndAsync(), b.NextEndAsync());
+        await callA.HangupAsync();
+        Assert.Equal(TerminationReason.Local, (await endA).TerminationReason);
+        Assert.Equal(TerminationReason.Remote, (await endB).TerminationReason);
+    }
+
+    [Theory]
+    [InlineData(603, TerminationReason.Declined)]
+    [InlineData(486, TerminationReason.Busy)]
+    [InlineData(480, TerminationReason.NoAnswer)]
+    public async Task RefusedCallEndsTheCallerWithTheReason(int status, TerminationReason reason)
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        var incoming = b.NextIncomingAsync();
+        var endA = a.NextEndAsync();
+        await a.Client.DialAsync(b.Uri);
+        var callB = await incoming;
+        await (status switch { 603 => callB.DeclineAsync(), 486 => callB.BusyAsync(), _ => callB.NoAnswerAsync() });
+        var end = await endA;
+        Assert.Equal((CallState.Terminated, reason, status), (end.State, end.TerminationReason, end.SipStatusCode));
+    }
+
+    [Fact]
+    public async Task CallerHangingUpWhileRingingCancelsTheCallee()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        var incoming = b.NextIncomingAsync();
+        var callA = await a.Client.DialAsync(b.Uri);
+        await incoming;
+        var endB = b.NextEndAsync();
+        await callA.HangupAsync();
+        Assert.Equal(TerminationReason.Cancelled, (await endB).TerminationReason);
+    }
+
+    [Fact]
+    public async Task DialToUnregisteredUserFails()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        var endA = a.NextEndAsync();
+        await a.Client.DialAsync($"nobody@{SdkHarness.Domain}");
+        var end = await endA;
+        Assert.Equal((CallState.Failed, 404), (end.State, end.SipStatusCode));
+    }
+
+    [Fact]
+    public async Task RingTimeoutsEndUnansweredCalls()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        await using var c = await SdkHarness.StartAsync("c", incomingRingTimeout: TimeSpan.FromSeconds(0.5));
+        var (endA, endB) = (a.NextEndAsync(), b.NextEndAsync());
+        await a.Client.DialAsync(b.Uri, new CallOptions { RingTimeout = TimeSpan.FromSeconds(0.5) });
+        Assert.Equal(TerminationReason.Timeout, (await endA).TerminationReason);
+        Assert.Equal(TerminationReason.Cancelled, (await endB).TerminationReason);
+
+        var (endCaller, endC) = (a.NextEndAsync(), c.NextEndAsync());
+        await a.Client.DialAsync(c.Uri);
+        Assert.Equal(TerminationReason.Timeout, (await endC).TerminationReason);
+        var end = await endCaller;
+        Assert.Equal((TerminationReason.NoAnswer, 480), (end.TerminationReason, end.SipStatusCode));
+    }
+
+    [Fact]
+    public async Task HoldAndResumeReachTheOtherSide()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        var (callA, callB) = await ConnectAsync(a, b);
+        await callA.HoldAsync();
+        await callB.StateAsync(CallState.RemoteHeld);
+        Assert.Equal(CallState.LocalHeld, callA.State);
+        await callA.UnholdAsync();
+        await callB.StateAsync(CallState.Active);
+        Assert.Equal(CallState.Active, callA.State);
+    }
+
+    [Fact]
+    public async Task DtmfBySipInfoReachesThePeerInOrder()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        var (callA, callB) = await ConnectAsync(a, b);
+        var digits = "";
+        callB.DtmfReceived += (_, e) => digits += e.Digit;
+        await callA.SendDtmfAsync("19#*", DtmfMode.SipInfo);
+        await SdkHarness.UntilAsync(() => digits.Length == 4);
+        Assert.Equal("19#*", digits);
+    }
+
+    [Fact]
+    public async Task BlindTransferHandsTheCallToTheTarget()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        await using var c = await SdkHarness.StartAsync("c");
+        var (callAB, callBA) = await ConnectAsync(a, b);
+        var (incoming, endA) = (c.NextIncomingAsync(), a.NextEndAsync());
+        var transfer = callAB.BlindTransferAsync(c.Uri);
+        var callC = await incoming;
+        await callC.AcceptAsync();
+        var result = await transfer;
+        Assert.True(result.Accepted && result.Completed, result.Reason);
+        Assert.Equal(callAB.CallId, (await endA).CallId);
+        await callC.StateAsync(CallState.Active);
+        Assert.Equal(CallState.Active, callBA.State);
+    }
+
+    [Fact]
+    public async Task AttendedTransferJoinsThePartiesOfBothCalls()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b");
+        await using var c = await SdkHarness.StartAsync("c");
+        var (callAB, callBA) = await ConnectAsync(a, b);
+        await callAB.HoldAsync();
+        var (callAC, callCA) = await ConnectAsync(a, c);
+        var result = await callAB.ConsultativeTransferAsync(callAC);
+        Assert.True(result.Accepted && result.Completed, result.Reason);
+        await SdkHarness.UntilAsync(() => a.Client.Calls.Count == 0);
+        Assert.Equal((CallState.Active, CallState.Active), (callBA.State, callCA.State));
+    }
+
+    [Fact]
+    public async Task HistoryHoldsTheFinishedCall()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"selnevio-sip-{Guid.NewGuid():N}.db");
+        await using var a = await SdkHarness.StartAsync("a", historyPath: path);
+        await using var b = await SdkHarness.StartAsync("b");
+        var (callA, _) = await ConnectAsync(a, b);
+        await callA.HangupAsync();
+        IReadOnlyList<CallHistoryRecord> records = [];
+        await SdkHarness.UntilAsync(async () => (records = await a.Client.History!.QueryAsync()).Count == 1);
+        var record = records[0];
+        Assert.Equal((callA.CallId, CallDirection.Outgoing, $"sip:{a.User}@{SdkHarness.Domain}", b.Uri, TerminationReason.Local),
+            (record.CallId, record.Direction, record.LocalParty, record.RemoteParty, record.TerminationReason));
+        Assert.True(record.AnsweredAt is { } answered && answered >= record.StartedAt && record.EndedAt >= answered);
+    }
+
+    [Fact]
+    public async Task CallBeyondMaxConcurrentCallsIsRefusedBusy()
+    {
+        await using var a = await SdkHarness.StartAsync("a");
+        await using var b = await SdkHarness.StartAsync("b", maxConcurrentCalls: 1);
+        await using var c = await SdkHarness.StartAsync("c");
+        await ConnectAsync(a, b);
+        var endC = c.NextEndAsync();
+        await c.Client.DialAsync(b.Uri);
+        var end = await endC;
+        Assert.Equal((TerminationReason.Busy, 486), (end.TerminationReason, end.SipStatusCode));
+    }
+}
