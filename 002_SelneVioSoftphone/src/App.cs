@@ -1,5 +1,4 @@
 using SelneVio;
-using SelneVio.Softphone.Audio;
 using SelneVio.Sip.Sipsorcery;
 
 namespace SelneVio.Softphone;

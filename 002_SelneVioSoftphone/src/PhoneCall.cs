@@ -39,12 +39,12 @@ public sealed class PhoneCall : ObservableObject
             : $"{contactName} ({FriendlyParty(call.RemoteParty)})";
 
         AnswerCommand = new AsyncCommand(AnswerAsync, () => IsRinging, onError);
-        DeclineCommand = new AsyncCommand(() => Call.DeclineAsync(ct: default),
+        DeclineCommand = new AsyncCommand(() => Call.DeclineAsync(cancellationToken: default),
             () => IsRinging, onError);
         HangupCommand = new AsyncCommand(HangupAsync, () => !IsEnded, onError);
         HoldCommand = new AsyncCommand(ToggleHoldAsync,
-            () => State is CallState.Connected or CallState.OnHold
-                          or CallState.HeldByOtherParty, onError);
+            () => State is CallState.Active or CallState.LocalHeld
+                          or CallState.RemoteHeld, onError);
         MuteCommand = new AsyncCommand(ToggleMuteAsync, () => IsConnected, onError);
         RecordCommand = new AsyncCommand(() => _policy.ToggleRecordingAsync(this),
             () => IsConnected, onError);
@@ -133,14 +133,14 @@ public sealed class PhoneCall : ObservableObject
 
     public string StateText => State switch
     {
-        CallState.Dialling => "Calling…",
-        CallState.Ringing => "Ringing…",
+        CallState.OutgoingTrying => "Calling…",
+        CallState.OutgoingRinging => "Ringing…",
         CallState.IncomingRinging => "Incoming call",
-        CallState.Connected => "Connected",
-        CallState.OnHold => "On hold",
-        CallState.HeldByOtherParty => "Held by other party",
+        CallState.Active => "Connected",
+        CallState.LocalHeld => "On hold",
+        CallState.RemoteHeld => "Held by other party",
         CallState.Transferring => "Transferring…",
-        CallState.Ended => string.IsNullOrEmpty(_reason) ? "Ended" : $"Ended: {_reason}",
+        CallState.Terminated => string.IsNullOrEmpty(_reason) ? "Ended" : $"Ended: {_reason}",
         CallState.Failed => string.IsNullOrEmpty(_reason) ? "Failed" : $"Failed: {_reason}",
         _ => State.ToString(),
     };
@@ -148,19 +148,19 @@ public sealed class PhoneCall : ObservableObject
     public bool IsRinging => State == CallState.IncomingRinging;
 
     /// <summary>
-    /// Relies on the enum order: every state from the default value up to Ringing counts as
+    /// Relies on the enum order: every state from the default value up to OutgoingRinging counts as
     /// dialling, so a state added in that range will count too.
     /// </summary>
-    public bool IsDialling => State >= default(CallState) && State <= CallState.Ringing;
+    public bool IsDialling => State >= default(CallState) && State <= CallState.OutgoingRinging;
 
-    public bool IsConnected => State is CallState.Connected or CallState.OnHold
-        or CallState.HeldByOtherParty or CallState.Transferring;
+    public bool IsConnected => State is CallState.Active or CallState.LocalHeld
+        or CallState.RemoteHeld or CallState.Transferring;
 
-    public bool IsActive => State is CallState.Connected or CallState.HeldByOtherParty;
+    public bool IsActive => State is CallState.Active or CallState.RemoteHeld;
 
-    public bool IsEnded => State is CallState.Ended or CallState.Failed;
+    public bool IsEnded => State is CallState.Terminated or CallState.Failed;
 
-    public bool IsHeld => State == CallState.OnHold;
+    public bool IsHeld => State == CallState.LocalHeld;
 
     public string HoldLabel => IsHeld ? "Resume" : "Hold";
 
@@ -229,7 +229,7 @@ public sealed class PhoneCall : ObservableObject
     {
         // Only an ending that carries a reason overwrites _reason; other updates leave the last
         // reason in place for StateText.
-        if (!string.IsNullOrEmpty(e.Reason) && e.State is CallState.Ended or CallState.Failed)
+        if (!string.IsNullOrEmpty(e.Reason) && e.State is CallState.Terminated or CallState.Failed)
         {
             // With a SIP code this reads, say, "Busy (486)"; with no termination reason it falls
             // back to the raw reason text.

@@ -92,11 +92,11 @@ public sealed class SoftphoneSettings
     /// <summary>
     /// Order is the offer order, G722 first.
     /// </summary>
-    public List<Codec> Codecs { get; set; } = [Codec.G722, Codec.G711U, Codec.G711A];
-    public SrtpPolicy Srtp { get; set; } = SrtpPolicy.Prefer;
+    public List<Codec> Codecs { get; set; } = [Codec.G722, Codec.Pcmu, Codec.Pcma];
+    public SrtpPolicy Srtp { get; set; } = SrtpPolicy.Optional;
     public string? CaptureDeviceId { get; set; }
     public string? PlaybackDeviceId { get; set; }
-    public MediaNatTraversal NatTraversal { get; set; } = MediaNatTraversal.Auto;
+    public MediaNatTraversal NatTraversal { get; set; } = MediaNatTraversal.Stun;
     /// <summary>
     /// Comma-separated; entries without a scheme get "stun:" added, so this becomes
     /// "stun:stun.cloudflare.com".

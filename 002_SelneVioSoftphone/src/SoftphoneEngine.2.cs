@@ -113,14 +113,14 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
     /// is registering or cooling down, failed when any has failed.
     /// </summary>
     public RegistrationState Registration => Accounts.Count == 0
-        ? RegistrationState.NotRegistered
+        ? RegistrationState.Unregistered
         : Accounts.Any(a => a.State == RegistrationState.Registered)
             ? RegistrationState.Registered
-            : Accounts.Any(a => a.State is RegistrationState.Registering or RegistrationState.CoolingDown)
+            : Accounts.Any(a => a.State is RegistrationState.Registering or RegistrationState.Expired)
                 ? RegistrationState.Registering
                 : Accounts.Any(a => a.State == RegistrationState.Failed)
                     ? RegistrationState.Failed
-                    : RegistrationState.NotRegistered;
+                    : RegistrationState.Unregistered;
 
     /// <summary>"Registered", "Not connected", a single account's state, or a count when several are registered.</summary>
     public string RegistrationText
@@ -449,7 +449,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         var keepConference = except is not null && except.IsInConference;
         // The list is copied with ToList first because holding a call can raise state changes that
         // touch Calls while it is being walked.
-        foreach (var other in Calls.Where(c => c != except && c.State is CallState.Confirmed or CallState.Ringing)
+        foreach (var other in Calls.Where(c => c != except && c.State is CallState.Active or CallState.RemoteHeld)
             .ToList())
         {
             // When the call being kept is in a conference, every other conference member stays
@@ -520,7 +520,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         // The invariant culture keeps the timestamp in the same digits and separators on every
         // locale, e.g. "2024-01-31 09.05.07".
         var stamp = DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss", System.Globalization.CultureInfo.InvariantCulture);
-        var path = Path.Combine(RecordingsFolder, $"{stamp} {(call.Direction == CallDirection.Inbound ? "from" : "to")} {label}.wav");
+        var path = Path.Combine(RecordingsFolder, $"{stamp} {(call.Direction == CallDirection.Incoming ? "from" : "to")} {label}.wav");
         // Only the first candidate names the direction; later ones drop "from"/"to" and add "
         // (2)", " (3)" and so on until a free name turns up.
         for (var suffix = 2; File.Exists(path); suffix++)
@@ -591,7 +591,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         await client.SplitAsync(call.Call).ConfigureAwait(true);
         // The split call is held only while it is still confirmed and another call is active; a
         // split call left alone keeps talking.
-        if (call.State == CallState.Confirmed && Calls.Any(c => c != call && c.IsActive))
+        if (call.State == CallState.Active && Calls.Any(c => c != call && c.IsActive))
         {
             await call.Call.HoldAsync().ConfigureAwait(true);
         }
@@ -644,12 +644,12 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         // A call in a conference holds or resumes with its whole group: a lone resume would
         // leave the other parties in silence.
         var group = call.IsInConference ? Calls.Where(c => c.IsInConference).ToList() : [call];
-        if (call.State == CallState.OnHold)
+        if (call.State == CallState.LocalHeld)
         {
             // Resuming first holds everything outside the call's conference, so only one group is
             // ever talking at a time.
             await HoldOthersAsync(except: call).ConfigureAwait(true);
-            foreach (var c in group.Where(c => c.State == CallState.OnHold))
+            foreach (var c in group.Where(c => c.State == CallState.LocalHeld))
             {
                 await c.Call.UnholdAsync().ConfigureAwait(true);
             }
@@ -658,7 +658,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         {
             // Calls already on hold are skipped, so a group whose members are in mixed states ends
             // up held without repeating hold on any of them.
-            foreach (var c in group.Where(c => c.State is CallState.Confirmed or CallState.Ringing))
+            foreach (var c in group.Where(c => c.State is CallState.Active or CallState.RemoteHeld))
             {
                 await c.Call.HoldAsync().ConfigureAwait(true);
             }
@@ -691,7 +691,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
             {
                 // An entry counts as missed only when it was inbound and never answered;
                 // unanswered outbound calls show their termination reason instead.
-                var missed = r.AnsweredAt is null && r.Direction == CallDirection.Inbound;
+                var missed = r.AnsweredAt is null && r.Direction == CallDirection.Incoming;
                 var name = ContactName(r.RemoteParty);
                 var number = PhoneCall.FriendlyParty(r.RemoteParty);
                 return new HistoryEntry(
@@ -810,7 +810,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
             RegistrationState.Registered => "Registered",
             RegistrationState.Registering => "Registering…",
             RegistrationState.Failed => e.SipStatusCode is { } code ? $"Registration failed ({code})" : "Registration failed",
-            RegistrationState.CoolingDown => "Registration expired, retrying…",
+            RegistrationState.Expired => "Registration expired, retrying…",
             _ => "Not registered"
         };
         RaiseRegistration();
@@ -883,7 +883,7 @@ public sealed class SoftphoneEngine : ObservableObject, IAsyncDisposable, ICallP
         {
             // An inbound call that ended without ever being answered counts as missed, whether it
             // was declined, cancelled or timed out.
-            if (view.Direction == CallDirection.Inbound && view.Call.AnsweredAt is null)
+            if (view.Direction == CallDirection.Incoming && view.Call.AnsweredAt is null)
             {
                 MissedCount++;
             }

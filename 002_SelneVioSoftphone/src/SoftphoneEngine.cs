@@ -1,22 +1,6 @@
-using SelneVio.Audio.Abstractions;
-using SelneVio.Softphone.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace SelneVio.Softphone;
-
-public sealed class SoftphoneEngineOptions
-{
-    /// <summary>
-    /// Receives each callback to run, so the caller chooses the thread state changes are applied
-    /// on.
-    /// </summary>
-    public required Action<Action> Dispatch { get; init; }
-    public SoftphoneBranding Branding { get; init; } = SoftphoneBranding.Default;
-    public SettingsStore? Store { get; init; }
-    public IClientHostFactory? HostFactory { get; init; }
-    public TimeSpan AutoAnswerDelay { get; init; } = TimeSpan.FromSeconds(1);
-    public TimeSpan EndedCallLinger { get; init; } = TimeSpan.FromSeconds(3);
-}
 
 public sealed class AccountStatus : ObservableObject
 {

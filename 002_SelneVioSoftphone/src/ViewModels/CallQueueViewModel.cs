@@ -15,14 +15,3 @@ public enum DialerMode
     AddCall,
     Transfer
 }
-
-public enum PrimaryAction
-{
-    Call,
-    Redial,
-    Answer,
-    HangUp,
-    Transfer,
-    None,
-    Resume
-}

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Net.Http.Json;
-using SelneVio.Speech;
 
 namespace SelneVio.Softphone.ViewModels;
 
@@ -41,12 +40,12 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
         Engine = engine ?? throw new ArgumentNullException(nameof(engine));
         _post = dispatch ?? throw new ArgumentNullException(nameof(dispatch));
 
-        ConnectCommand = new AsyncCommand(ToggleConnectionAsync, onError: ShowError);
+        ConnectCommand = new AsyncCommand(ToggleConnectionAsync, null, ShowError);
         PrimaryCommand = new AsyncCommand(PrimaryAsync, () => PrimaryAction != PrimaryAction.None, ShowError);
         DialCommand = new AsyncCommand(DialAsync,
             () => Engine.IsConnected && (!string.IsNullOrWhiteSpace(DialText) || Engine.LastDialed is not null),
             ShowError);
-        DigitCommand = new AsyncCommand(p => PressDigitAsync(p as string ?? ""), onError: ShowError);
+        DigitCommand = new AsyncCommand(p => PressDigitAsync(p as string ?? ""), null, ShowError);
         BackspaceCommand = new RelayCommand(_ =>
         {
             if (DialText.Length > 0)
@@ -56,8 +55,8 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
         });
         TransferCommand = new AsyncCommand(TransferAsync, () => Features.Transfer && FindCurrentCall() is { IsConnected: true } && !string.IsNullOrWhiteSpace(DialText), ShowError);
         ConsultTransferCommand = new AsyncCommand(ConsultTransferAsync, () => Features.Transfer && ConsultTarget() is not null, ShowError);
-        SaveSettingsCommand = new AsyncCommand(SaveSettingsAsync, onError: ShowError);
-        RefreshDevicesCommand = new AsyncCommand(RefreshDevicesAsync, onError: ShowError);
+        SaveSettingsCommand = new AsyncCommand(SaveSettingsAsync, null, ShowError);
+        RefreshDevicesCommand = new AsyncCommand(RefreshDevicesAsync, null, ShowError);
         RefreshHistoryCommand = new AsyncCommand(RefreshHistoryAsync, () => Engine.IsConnected, ShowError);
         RedialCommand = new RelayCommand(p => { if (p is string number) DialText = number; });
         CallNumberCommand = new AsyncCommand(async p => { if (p is string number && !string.IsNullOrWhiteSpace(number)) { DialText = number; await DialAsync(); } }, _ => Engine.IsConnected, ShowError);
@@ -500,7 +499,7 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
         {
             _allHistory.Add(new HistoryItem(
                 entry.DisplayParty,
-                entry.Direction == CallDirection.Inbound ? "In" : "Out",
+                entry.Direction == CallDirection.Incoming ? "In" : "Out",
                 entry.StartedAt.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture),
                 entry.Outcome,
                 entry.TalkTime is { } t ? t.ToString(@"m\:ss", System.Globalization.CultureInfo.InvariantCulture) : "",

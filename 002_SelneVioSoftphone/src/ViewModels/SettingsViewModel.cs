@@ -15,12 +15,12 @@ public sealed class CodecChoice : ObservableObject
         _isSelected = isSelected;
         Name = codec switch
         {
-            Codec.PCMU => "G.711 µ-law (PCMU)",
-            Codec.PCMA => "G.711 A-law (PCMA)",
+            Codec.Pcmu => "G.711 µ-law (PCMU)",
+            Codec.Pcma => "G.711 A-law (PCMA)",
             Codec.G722 => "G.722 wideband",
             Codec.Opus => "Opus",
             Codec.G729 => "G.729",
-            Codec.GSM0610 => "GSM 06.10",
+            Codec.Gsm => "GSM 06.10",
             Codec.L16 => "L16 linear PCM",
             _ => codec.ToString()
         };
@@ -186,7 +186,7 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     private static readonly Codec[] CodecOrder =
     [
-        Codec.Opus, Codec.G722, Codec.PCMU, Codec.PCMA, Codec.GSM0610, Codec.G729, Codec.L16
+        Codec.Opus, Codec.G722, Codec.Pcmu, Codec.Pcma, Codec.Gsm, Codec.G729, Codec.L16
     ];
 
     private SoftphoneSettings _value = new();
@@ -309,7 +309,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     public bool IsNatEnabled => _value.NatTraversal != MediaNatTraversal.Disabled;
-    public bool IsIce => _value.NatTraversal == MediaNatTraversal.IceFull;
+    public bool IsIce => _value.NatTraversal == MediaNatTraversal.Ice;
     public string StunServers { get => _value.StunServers ?? ""; set { _value.StunServers = value; Raise(nameof(StunServers)); } }
     public string TurnServer { get => _value.TurnServer ?? ""; set { _value.TurnServer = value; Raise(nameof(TurnServer)); } }
     public string TurnUsername { get => _value.TurnUsername ?? ""; set { _value.TurnUsername = value; Raise(nameof(TurnUsername)); } }
