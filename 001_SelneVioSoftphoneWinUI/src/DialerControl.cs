@@ -77,8 +77,8 @@ public sealed partial class DialerControl : UserControl
     {
         var vm = ViewModel;
         VideoCallButton.IsEnabled = vm is not null
-            && (vm.PrimaryAction == PrimaryAction.StartAudioCall
-                || vm.PrimaryAction == PrimaryAction.StartVideoCall)
+            && (vm.PrimaryAction == PrimaryAction.Call
+                || vm.PrimaryAction == PrimaryAction.Redial)
             && vm.PrimaryCommand.CanExecute(null);
     }
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     class AutoInitialize
     {
@@ -30,5 +30,15 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
             // Call EnsureIsLoaded before any of the Windows App SDK code is used.
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
+    }
+
+    static class NativeMethods
+    {
+        /// <summary>
+        /// Loads the Windows App SDK runtime that ships beside the app; returns an HRESULT, which
+        /// the start-up above does not check.
+        /// </summary>
+        [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }
