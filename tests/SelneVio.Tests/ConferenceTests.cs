@@ -12,25 +12,14 @@ public sealed class ConferenceTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    private static async Task<(IVoipCall Caller, IVoipCall Callee)> CallAsync(Phone from, Phone to)
-    {
-        var incoming = to.NextIncomingAsync();
-        var call = await from.Client.DialAsync(to.Uri);
-        var answer = await incoming;
-        await answer.AcceptAsync();
-        await call.StateAsync(CallState.Active);
-        await answer.StateAsync(CallState.Active);
-        return (call, answer);
-    }
-
     [Fact]
     public async Task MergedCallsHearEachOtherAndSplitTakesOneOut()
     {
         await using var a = await SdkHarness.StartAsync("a", Shared);
         await using var b = await SdkHarness.StartAsync("b");
         await using var c = await SdkHarness.StartAsync("c");
-        var (ab, ba) = await CallAsync(a, b);
-        var (ac, ca) = await CallAsync(a, c);
+        var (ab, ba) = await a.ConnectAsync(b);
+        var (ac, ca) = await a.ConnectAsync(c);
 
         await a.Client.MergeAsync(ab, ac);
         Assert.Equal(new HashSet<IVoipCall> { ab, ac }, a.Client.ConferenceCalls.ToHashSet());
@@ -57,7 +46,7 @@ public sealed class ConferenceTests : IDisposable
         await using var a = await SdkHarness.StartAsync("a", Shared, maxConcurrentCalls: 7);
         await using var b = await SdkHarness.StartAsync("b", maxConcurrentCalls: 7);
         var calls = new List<IVoipCall>();
-        for (var i = 0; i < 7; i++) calls.Add((await CallAsync(a, b)).Caller);
+        for (var i = 0; i < 7; i++) calls.Add((await a.ConnectAsync(b)).Caller);
         for (var i = 0; i < 6; i += 2) await a.Client.MergeAsync(calls[i], calls[i + 1]);
 
         await Assert.ThrowsAsync<VoipInvalidStateException>(() => a.Client.MergeAsync(calls[0], calls[6]));
@@ -71,7 +60,7 @@ public sealed class ConferenceTests : IDisposable
         var devices = new WatchedAudio();
         await using var a = await StartAsync(devices, new MediaOptions { SharedAudioDevice = true, CaptureDeviceId = "mic-1", PlaybackDeviceId = "speaker-1" });
         await using var b = await SdkHarness.StartAsync("b", new MediaOptions { StatsInterval = TimeSpan.FromMilliseconds(100) });
-        var (ab, ba) = await CallAsync(a, b);
+        var (ab, ba) = await a.ConnectAsync(b);
         Assert.Equal([("mic-1", "speaker-1")], devices.Opened);
 
         await a.Client.SwitchAudioDevicesAsync("mic-2", "speaker-2");

@@ -20,7 +20,7 @@ public sealed class MediaTests : IDisposable
         var media = new MediaOptions { Codecs = [codec] };
         await using var a = await SdkHarness.StartAsync("a", media);
         await using var b = await SdkHarness.StartAsync("b", media);
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         await callB.StartRecordingAsync(Path.Combine(_dir, "b.wav"));
         var played = await callA.PlayAsync(WriteTone(0.6)).WaitAsync(SdkHarness.Timeout);
         await Task.Delay(200);
@@ -36,7 +36,7 @@ public sealed class MediaTests : IDisposable
         var media = new MediaOptions { StatsInterval = TimeSpan.FromMilliseconds(100) };
         await using var a = await SdkHarness.StartAsync("a", media);
         await using var b = await SdkHarness.StartAsync("b", media);
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         await callA.MuteAsync();
         var playing = callA.PlayAsync(WriteTone(0.2), new PlaybackOptions { Loop = true });
         var muted = await RecordAsync(callB, "muted.wav");
@@ -54,7 +54,7 @@ public sealed class MediaTests : IDisposable
     {
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         var digits = new List<DtmfEventArgs>();
         callB.DtmfReceived += (_, e) => { lock (digits) digits.Add(e); };
         var playing = callB.PlayAsync(WriteTone(0.2), new PlaybackOptions { Loop = true, StopOnDtmf = true });
@@ -75,7 +75,7 @@ public sealed class MediaTests : IDisposable
         await using var a = await SdkHarness.StartAsync("a", media);
         await using var b = await SdkHarness.StartAsync("b", media);
         var stats = SdkHarness.Next<MediaStatsEventArgs>(h => a.Client.MediaStatsUpdated += h, e => e.Stats.PacketsReceived > 5 && e.Stats.PacketsSent > 5);
-        var (callA, _) = await ConnectAsync(a, b);
+        var (callA, _) = await a.ConnectAsync(b);
         var args = await stats;
         Assert.Equal(callA.CallId, args.CallId);
         Assert.True(args.Stats.BytesSent > 0 && args.Stats.BytesReceived > 0);
@@ -94,16 +94,6 @@ public sealed class MediaTests : IDisposable
         var callB = await incoming;
         await Assert.ThrowsAsync<VoipNegotiationException>(() => callB.AcceptAsync());
         await callA.StateAsync(CallState.Failed);
-    }
-
-    private static async Task<(IVoipCall A, IVoipCall B)> ConnectAsync(Phone a, Phone b)
-    {
-        var incoming = b.NextIncomingAsync();
-        var callA = await a.Client.DialAsync(b.Uri);
-        var callB = await incoming;
-        await callB.AcceptAsync();
-        await callA.StateAsync(CallState.Active);
-        return (callA, callB);
     }
 
     /// <summary>Records the call until 15 more packets (300 ms) came in and returns the remote (right) channel.</summary>

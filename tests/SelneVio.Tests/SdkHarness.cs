@@ -55,6 +55,18 @@ internal static class SdkHarness
         return done.Task.WaitAsync(timeout ?? Timeout);
     }
 
+    /// <summary>The phone dials the other and the other answers; both calls Active.</summary>
+    public static async Task<(IVoipCall Caller, IVoipCall Callee)> ConnectAsync(this Phone from, Phone to)
+    {
+        var incoming = to.NextIncomingAsync();
+        var call = await from.Client.DialAsync(to.Uri);
+        var answer = await incoming;
+        await answer.AcceptAsync();
+        await call.StateAsync(CallState.Active);
+        await answer.StateAsync(CallState.Active);
+        return (call, answer);
+    }
+
     /// <summary>The next call that arrives on the phone.</summary>
     public static async Task<IVoipCall> NextIncomingAsync(this Phone phone)
         => (await Next<IncomingCallEventArgs>(h => phone.Client.IncomingCall += h)).Call;

@@ -3,18 +3,6 @@ namespace SelneVio.Tests;
 /// <summary>The SDK's SIP side: SDK clients on 127.0.0.1 that register, call and answer each other.</summary>
 public class SipTests
 {
-    /// <summary>A dials B and B answers; both calls Active.</summary>
-    private static async Task<(IVoipCall A, IVoipCall B)> ConnectAsync(Phone a, Phone b)
-    {
-        var incoming = b.NextIncomingAsync();
-        var callA = await a.Client.DialAsync(b.Uri);
-        var callB = await incoming;
-        await callB.AcceptAsync();
-        await callA.StateAsync(CallState.Active);
-        await callB.StateAsync(CallState.Active);
-        return (callA, callB);
-    }
-
     [Fact]
     public async Task AccountRegistersAndUnregisters()
     {
@@ -29,7 +17,7 @@ public class SipTests
     {
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         Assert.Equal((CallDirection.Outgoing, CallDirection.Incoming), (callA.Direction, callB.Direction));
         var (endA, endB) = (a.NextEndAsync(), b.NextEndAsync());
         await callA.HangupAsync();
@@ -100,7 +88,7 @@ public class SipTests
     {
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         await callA.HoldAsync();
         await callB.StateAsync(CallState.RemoteHeld);
         Assert.Equal(CallState.LocalHeld, callA.State);
@@ -114,7 +102,7 @@ public class SipTests
     {
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
-        var (callA, callB) = await ConnectAsync(a, b);
+        var (callA, callB) = await a.ConnectAsync(b);
         var digits = "";
         callB.DtmfReceived += (_, e) => digits += e.Digit;
         await callA.SendDtmfAsync("19#*", DtmfMode.SipInfo);
@@ -128,7 +116,7 @@ public class SipTests
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
         await using var c = await SdkHarness.StartAsync("c");
-        var (callAB, callBA) = await ConnectAsync(a, b);
+        var (callAB, callBA) = await a.ConnectAsync(b);
         var (incoming, endA) = (c.NextIncomingAsync(), a.NextEndAsync());
         var transfer = callAB.BlindTransferAsync(c.Uri);
         var callC = await incoming;
@@ -146,9 +134,9 @@ public class SipTests
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b");
         await using var c = await SdkHarness.StartAsync("c");
-        var (callAB, callBA) = await ConnectAsync(a, b);
+        var (callAB, callBA) = await a.ConnectAsync(b);
         await callAB.HoldAsync();
-        var (callAC, callCA) = await ConnectAsync(a, c);
+        var (callAC, callCA) = await a.ConnectAsync(c);
         var result = await callAB.ConsultativeTransferAsync(callAC);
         Assert.True(result.Accepted && result.Completed, result.Reason);
         await SdkHarness.UntilAsync(() => a.Client.Calls.Count == 0);
@@ -161,7 +149,7 @@ public class SipTests
         var path = Path.Combine(Path.GetTempPath(), $"selnevio-sip-{Guid.NewGuid():N}.db");
         await using var a = await SdkHarness.StartAsync("a", historyPath: path);
         await using var b = await SdkHarness.StartAsync("b");
-        var (callA, _) = await ConnectAsync(a, b);
+        var (callA, _) = await a.ConnectAsync(b);
         await callA.HangupAsync();
         IReadOnlyList<CallHistoryRecord> records = [];
         await SdkHarness.UntilAsync(async () => (records = await a.Client.History!.QueryAsync()).Count == 1);
@@ -177,7 +165,7 @@ public class SipTests
         await using var a = await SdkHarness.StartAsync("a");
         await using var b = await SdkHarness.StartAsync("b", maxConcurrentCalls: 1);
         await using var c = await SdkHarness.StartAsync("c");
-        await ConnectAsync(a, b);
+        await a.ConnectAsync(b);
         var endC = c.NextEndAsync();
         await c.Client.DialAsync(b.Uri);
         var end = await endC;
