@@ -5,6 +5,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
 using SelneVio.Softphone;
@@ -52,6 +53,8 @@ public sealed partial class MainWindow : Window
         ViewModel.SettingsSaved += OnSettingsSaved;
         App.NotificationInvoked += arguments => _ui.TryEnqueue(() => OnNotificationInvoked(arguments));
         AppWindow.Closing += OnClosing;
+        // Raised on a thread-pool thread with the command line of a copy started while this runs.
+        AppInstance.GetCurrent().Activated += (_, e) => _ui.TryEnqueue(() => OnRedirected(e));
         Activated += (_, e) =>
         {
             if (e.WindowActivationState != WindowActivationState.Deactivated) AcknowledgeMissedIfSeen();
@@ -90,8 +93,7 @@ public sealed partial class MainWindow : Window
         UpdateVideoCall();
         _tickTimer = StartTimer(TimeSpan.FromSeconds(1), ViewModel.Tick);
         _levelTimer = StartTimer(TimeSpan.FromMilliseconds(100), ViewModel.RefreshLevels);
-        if (launch.Link is not null) await ViewModel.OpenLinkAsync(launch.Link);
-        if (launch.SetupLink is not null) await SetUpAsync(launch.SetupLink);
+        await OpenLinksAsync(launch);
     }
 
     /// <summary>Shows an error that nothing else handled on the status line.</summary>
@@ -117,6 +119,21 @@ public sealed partial class MainWindow : Window
     {
         AppWindow.Show();
         Activate();
+    }
+
+    // A link clicked while the phone runs reaches it here, taken up as StartAsync takes up the first.
+    private async void OnRedirected(AppActivationArguments args)
+    {
+        if (args.Data is not Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs launched) return;
+        var launch = SoftphoneLaunch.Parse(launched.Arguments, Program.Branding.Provisioning.Scheme);
+        if (!launch.Background) ShowWindow();
+        await OpenLinksAsync(launch);
+    }
+
+    private async Task OpenLinksAsync(SoftphoneLaunch launch)
+    {
+        if (launch.Link is not null) await ViewModel.OpenLinkAsync(launch.Link);
+        if (launch.SetupLink is not null) await SetUpAsync(launch.SetupLink);
     }
 
     private void OnRootKeyDown(object sender, KeyRoutedEventArgs e) => Dialer.HandleKeyDown(e);
