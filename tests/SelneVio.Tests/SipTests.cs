@@ -111,36 +111,46 @@ public class SipTests
     }
 
     [Fact]
-    public async Task BlindTransferHandsTheCallToTheTarget()
+    public async Task BlindTransferHandsTheCallToTheTargetAndAPhoneOfThisSdkRefusesIt()
     {
         await using var a = await SdkHarness.StartAsync("a");
-        await using var b = await SdkHarness.StartAsync("b");
+        using var b = await DeskPhone.StartAsync(SdkHarness.Domain);
         await using var c = await SdkHarness.StartAsync("c");
-        var (callAB, callBA) = await a.ConnectAsync(b);
+        var callAB = await a.Client.DialAsync(b.Uri);
+        await callAB.StateAsync(CallState.Active);
         var (incoming, endA) = (c.NextIncomingAsync(), a.NextEndAsync());
         var transfer = callAB.BlindTransferAsync(c.Uri);
         var callC = await incoming;
+        Assert.Contains(b.User, callC.RemoteParty);
         await callC.AcceptAsync();
         var result = await transfer;
         Assert.True(result.Accepted && result.Completed, result.Reason);
         Assert.Equal(callAB.CallId, (await endA).CallId);
         await callC.StateAsync(CallState.Active);
-        Assert.Equal(CallState.Active, callBA.State);
+        Assert.Equal(c.User, b.Agent.Dialogue?.RemoteUserField.URI.User);
+
+        // A phone of this SDK is never the party transferred: it refuses the REFER and the call stays up.
+        var (callAC, _) = await a.ConnectAsync(c);
+        var refused = await callAC.BlindTransferAsync(b.Uri);
+        Assert.False(refused.Accepted, refused.Reason);
+        Assert.Equal(CallState.Active, callAC.State);
     }
 
     [Fact]
     public async Task AttendedTransferJoinsThePartiesOfBothCalls()
     {
         await using var a = await SdkHarness.StartAsync("a");
-        await using var b = await SdkHarness.StartAsync("b");
+        using var b = await DeskPhone.StartAsync(SdkHarness.Domain);
         await using var c = await SdkHarness.StartAsync("c");
-        var (callAB, callBA) = await a.ConnectAsync(b);
+        var callAB = await a.Client.DialAsync(b.Uri);
+        await callAB.StateAsync(CallState.Active);
         await callAB.HoldAsync();
         var (callAC, callCA) = await a.ConnectAsync(c);
         var result = await callAB.ConsultativeTransferAsync(callAC);
         Assert.True(result.Accepted && result.Completed, result.Reason);
         await SdkHarness.UntilAsync(() => a.Client.Calls.Count == 0);
-        Assert.Equal((CallState.Active, CallState.Active), (callBA.State, callCA.State));
+        Assert.Equal(CallState.Active, callCA.State);
+        Assert.Equal(c.User, b.Agent.Dialogue?.RemoteUserField.URI.User);
     }
 
     [Fact]

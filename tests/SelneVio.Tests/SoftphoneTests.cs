@@ -140,12 +140,12 @@ public sealed class SoftphoneTests
     });
 
     [Fact]
-    public Task Transfers_blind() => Ui.RunAsync(async () =>
+    public Task Transfers_blind_and_a_phone_of_this_sdk_refuses_to_be_transferred() => Ui.RunAsync(async () =>
     {
         await using var a = await StartAsync("a");
-        await using var b = await StartAsync("b");
+        using var b = await DeskPhone.StartAsync(Domain);
         await using var c = await StartAsync("c");
-        var (toB, fromA) = await a.CallAsync(b);
+        var toB = await a.CallAsync(b);
         a.Vm.StartTransferCommand.Execute(null);
         a.Vm.DialText = c.Uri;
         Assert.Equal(PrimaryAction.Transfer, a.Vm.PrimaryAction);
@@ -157,24 +157,35 @@ public sealed class SoftphoneTests
         await transfer;
         Assert.Equal(($"Transferred {toB.DisplayParty} to {c.Uri}.", ""), (a.Vm.StatusText, a.Vm.DialText));
         // b's call goes on, now with c.
-        await Until(() => toB.IsEnded && fromA.IsActive);
+        await Until(() => toB.IsEnded && fromB.IsActive);
+
+        var (toC, _) = await a.CallAsync(c);
+        a.Vm.StartTransferCommand.Execute(null);
+        a.Vm.DialText = b.Uri;
+        await a.Vm.PrimaryCommand.ExecuteAsync();
+        await Until(() => a.Vm.IsError);
+        Assert.Equal(("Transfer was refused: The endpoint rejected the REFER request.", b.Uri), (a.Vm.StatusText, a.Vm.DialText));
+        Assert.True(toC.IsActive);
     });
 
     [Fact]
     public Task Transfers_after_consulting() => Ui.RunAsync(async () =>
     {
         await using var a = await StartAsync("a");
-        await using var b = await StartAsync("b");
+        using var b = await DeskPhone.StartAsync(Domain);
         await using var c = await StartAsync("c");
-        var (toB, _) = await a.CallAsync(b);
+        var toB = await a.CallAsync(b);
         a.Vm.AddCallCommand.Execute(null);
-        var (toC, _) = await a.CallAsync(c);
+        var (toC, fromA) = await a.CallAsync(c);
         a.Vm.SelectedCall = toB;
         Assert.True(a.Vm.ConsultTransferCommand.CanExecute(null));
         await a.Vm.ConsultTransferCommand.ExecuteAsync();
         await Until(() => a.Vm.StatusText != "");
         Assert.Equal($"Connected {toB.DisplayParty} to {toC.DisplayParty}.", a.Vm.StatusText);
         await Until(() => toB.IsEnded && toC.IsEnded);
+        // c's call goes on, now with b.
+        Assert.True(fromA.IsActive);
+        Assert.Equal(c.User, b.Agent.Dialogue?.RemoteUserField.URI.User);
     });
 
     [Fact]

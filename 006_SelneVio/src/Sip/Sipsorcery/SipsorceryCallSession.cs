@@ -154,9 +154,8 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             Change(_agent.IsOnLocalHold ? CallState.LocalHeld : CallState.Active,
                 "Remote endpoint resumed media.", remoteHeld: false);
         _agent.OnRtpEvent += ReceiveDtmf;
-        // Incoming REFER requests are accepted: the user agent calls the transfer target in place of
-        // the referring party.
-        _agent.OnTransferRequested += static (_, _) => true;
+        // Incoming REFER requests are always refused by this session.
+        _agent.OnTransferRequested += static (_, _) => false;
         // The NOTIFY body is a SIP status line such as "SIP/2.0 200 OK". Only final statuses (200
         // and above) complete the transfer wait; provisional ones like 100 are ignored.
         _agent.OnTransferNotify += body =>
