@@ -32,6 +32,8 @@ await UntilAsync(async () => (records = await alice.History!.QueryAsync()).Count
 var record = records[0];
 Console.WriteLine($"History: {record.Direction} {record.LocalParty} -> {record.RemoteParty}, answered {record.AnsweredAt:T}, " +
     $"ended {record.EndedAt:T}, {record.FinalState} ({record.TerminationReason})");
+// Her services hold the history database open until they are disposed.
+await aliceServices.DisposeAsync();
 File.Delete(historyPath);
 
 async Task UntilAsync(Func<Task<bool>> condition)

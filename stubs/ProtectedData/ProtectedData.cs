@@ -9,8 +9,7 @@ namespace System.Security.Cryptography;
 /// <summary>Whose key DPAPI would use; the stand-in keeps the value but has no keys.</summary>
 public enum DataProtectionScope
 {
-    CurrentUser,
-    LocalMachine
+    CurrentUser
 }
 
 /// <summary>The two DPAPI calls, without any protection (see the comment at the top).</summary>

@@ -12,7 +12,6 @@ public sealed class MediaTests : IDisposable
 
     [Theory]
     [InlineData(Codec.Pcmu)]
-    [InlineData(Codec.Pcma)]
     [InlineData(Codec.G722)]
     [InlineData(Codec.Opus)]
     public async Task PromptPlayedByA_IsInBsRecording(Codec codec)

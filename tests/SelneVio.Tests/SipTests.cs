@@ -1,8 +1,12 @@
 namespace SelneVio.Tests;
 
 /// <summary>The SDK's SIP side: SDK clients on 127.0.0.1 that register, call and answer each other.</summary>
-public class SipTests
+public sealed class SipTests : IDisposable
 {
+    private readonly string _folder = Directory.CreateTempSubdirectory("selnevio-sip").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
     [Fact]
     public async Task AccountRegistersAndUnregisters()
     {
@@ -156,7 +160,7 @@ public class SipTests
     [Fact]
     public async Task HistoryHoldsTheFinishedCall()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"selnevio-sip-{Guid.NewGuid():N}.db");
+        var path = Path.Combine(_folder, "history.db");
         await using var a = await SdkHarness.StartAsync("a", historyPath: path);
         await using var b = await SdkHarness.StartAsync("b");
         var (callA, _) = await a.ConnectAsync(b);

@@ -84,13 +84,12 @@ namespace SIPSorcery.Net
     {
         public uint SSRC;
         public int PacketsLost;
-        public uint ExtendedHighestSequenceNumber;
         /// <summary>Interarrival jitter in RTP timestamp units.</summary>
         public uint Jitter;
 
         public ReceptionReportSample(uint ssrc, int packetsLost, uint highestSeqNum, uint jitter)
         {
-            SSRC = ssrc; PacketsLost = packetsLost; ExtendedHighestSequenceNumber = highestSeqNum; Jitter = jitter;
+            SSRC = ssrc; PacketsLost = packetsLost; Jitter = jitter;
         }
     }
 }

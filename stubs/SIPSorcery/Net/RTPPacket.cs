@@ -7,7 +7,6 @@ namespace SIPSorcery.Net
 {
     public class RTPHeader
     {
-        public int MarkerBit;
         public int PayloadType;
         public ushort SequenceNumber;
         public uint Timestamp;

@@ -19,7 +19,6 @@ namespace SIPSorcery.Net
     public class MediaStreamTrack
     {
         public SDPMediaTypesEnum Kind { get; }
-        public bool IsRemote { get; }
         public uint Ssrc { get; set; }
         public MediaStreamStatusEnum StreamStatus { get; set; }
         public List<SDPAudioVideoMediaFormat> Capabilities { get; set; }
@@ -28,7 +27,6 @@ namespace SIPSorcery.Net
             MediaStreamStatusEnum streamStatus = MediaStreamStatusEnum.SendRecv)
         {
             Kind = kind;
-            IsRemote = isRemote;
             Capabilities = capabilities ?? new List<SDPAudioVideoMediaFormat>();
             StreamStatus = streamStatus;
             Ssrc = (uint)Random.Shared.NextInt64(1, uint.MaxValue);
@@ -176,7 +174,7 @@ namespace SIPSorcery.Net
             {
                 var format = GetSendingFormat(SDPMediaTypesEnum.audio);
                 // Audio waits while a telephone-event is being sent; its time still passes.
-                if (!format.IsEmpty() && !_rtpEventInProgress && CanSendRtp) Send(format.ID, false, sample, AudioStream.Timestamp);
+                if (!format.IsEmpty() && !_rtpEventInProgress && CanSendRtp) Send(format.ID, sample, AudioStream.Timestamp);
                 AudioStream.Timestamp += durationRtpUnits;
             }
         }
@@ -201,23 +199,23 @@ namespace SIPSorcery.Net
                 var total = rtpEvent.Duration;
                 for (ushort duration = step; duration < total; duration += step)
                 {
-                    lock (_sendLock) Send(rtpEvent.PayloadTypeID, duration == step, new RTPEvent(rtpEvent.EventID, false, rtpEvent.Volume, duration, rtpEvent.PayloadTypeID).GetEventPayload(), timestamp);
+                    lock (_sendLock) Send(rtpEvent.PayloadTypeID, new RTPEvent(rtpEvent.EventID, false, rtpEvent.Volume, duration, rtpEvent.PayloadTypeID).GetEventPayload(), timestamp);
                     await Task.Delay(20, cancellationToken).ConfigureAwait(false);
                 }
                 var end = new RTPEvent(rtpEvent.EventID, true, rtpEvent.Volume, total, rtpEvent.PayloadTypeID).GetEventPayload();
                 for (var repeat = 0; repeat < RTPEvent.DUPLICATE_COUNT; repeat++)
-                    lock (_sendLock) Send(rtpEvent.PayloadTypeID, false, end, timestamp);
+                    lock (_sendLock) Send(rtpEvent.PayloadTypeID, end, timestamp);
             }
             finally { _rtpEventInProgress = false; }
         }
 
-        private void Send(int payloadType, bool marker, byte[] payload, uint timestamp)
+        private void Send(int payloadType, byte[] payload, uint timestamp)
         {
             var packet = new RTPPacket
             {
                 Header = new RTPHeader
                 {
-                    PayloadType = payloadType, MarkerBit = marker ? 1 : 0, SequenceNumber = AudioStream.SequenceNumber++,
+                    PayloadType = payloadType, SequenceNumber = AudioStream.SequenceNumber++,
                     Timestamp = timestamp, SyncSource = AudioLocalTrack.Ssrc
                 },
                 Payload = (byte[])payload.Clone()

@@ -8,8 +8,6 @@ namespace SIPSorcery.Net
 {
     public enum STUNSchemesEnum { stun, stuns, turn, turns }
 
-    public enum STUNProtocolsEnum { udp, tcp, tls }
-
     public class STUNUri
     {
         public const int DEFAULT_STUN_PORT = 3478;
@@ -18,8 +16,6 @@ namespace SIPSorcery.Net
         public STUNSchemesEnum Scheme = STUNSchemesEnum.stun;
         public string Host;
         public int Port = DEFAULT_STUN_PORT;
-        public bool ExplicitPort;
-        public STUNProtocolsEnum Transport = STUNProtocolsEnum.udp;
 
         /// <summary>Reads scheme:host[:port][?transport=udp|tcp|tls].</summary>
         public static bool TryParse(string uriStr, out STUNUri uri)
@@ -34,7 +30,7 @@ namespace SIPSorcery.Net
             {
                 var parameter = rest.Substring(query + 1).Split('=', 2);
                 if (parameter.Length != 2 || !parameter[0].Equals("transport", StringComparison.OrdinalIgnoreCase) ||
-                    !Enum.TryParse(parameter[1], true, out result.Transport)) return false;
+                    parameter[1].ToLowerInvariant() is not ("udp" or "tcp" or "tls")) return false;
                 rest = rest.Substring(0, query);
             }
             var portIndex = rest.StartsWith("[") ? rest.IndexOf("]:", StringComparison.Ordinal) + 1 : rest.LastIndexOf(':');
@@ -42,7 +38,6 @@ namespace SIPSorcery.Net
             {
                 if (!int.TryParse(rest.Substring(portIndex + 1), out var port) || port is < 1 or > 65535) return false;
                 result.Port = port;
-                result.ExplicitPort = true;
                 rest = rest.Substring(0, portIndex);
             }
             if (rest.Length == 0 || rest.IndexOfAny(new[] { '/', '@', ' ', ':' }) >= 0 && !rest.StartsWith("[")) return false;

@@ -7,7 +7,7 @@ namespace SIPSorcery.SIP
 {
     public enum SIPMethodsEnum
     {
-        NONE = 0, UNKNOWN, REGISTER, INVITE, BYE, ACK, CANCEL, OPTIONS, INFO, NOTIFY, SUBSCRIBE, REFER, MESSAGE, PRACK, UPDATE
+        NONE = 0, REGISTER, INVITE, BYE, ACK, CANCEL, OPTIONS, INFO, NOTIFY, REFER
     }
 
     public enum SIPResponseStatusCodesEnum
@@ -39,11 +39,6 @@ namespace SIPSorcery.SIP
 
     public class SIPValidationException : Exception
     {
-        public SIPValidationFieldsEnum SIPErrorField;
-
-        public SIPValidationException(SIPValidationFieldsEnum sipErrorField, string message) : base(message)
-        {
-            SIPErrorField = sipErrorField;
-        }
+        public SIPValidationException(SIPValidationFieldsEnum sipErrorField, string message) : base(message) { }
     }
 }

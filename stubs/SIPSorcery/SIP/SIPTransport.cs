@@ -87,11 +87,7 @@ namespace SIPSorcery.SIP
 
     public class SIPTLSChannel : SIPChannel
     {
-        public X509Certificate2 ServerCertificate { get; }
-        public SIPTLSChannel(X509Certificate2 serverCertificate, IPEndPoint endPoint) : base(SIPProtocolsEnum.tls, endPoint)
-        {
-            ServerCertificate = serverCertificate;
-        }
+        public SIPTLSChannel(X509Certificate2 serverCertificate, IPEndPoint endPoint) : base(SIPProtocolsEnum.tls, endPoint) { }
     }
 
     public class SIPTransport : IDisposable
@@ -127,8 +123,6 @@ namespace SIPSorcery.SIP
             lock (_channels)
                 return _channels.Where(c => !c.IsClosed && c.SIPProtocol == protocol).Select(c => SIPChannel.Seen(c.ListeningSIPEndPoint)).FirstOrDefault();
         }
-
-        public Task<SocketError> SendRequestAsync(SIPRequest sipRequest, bool waitForDns = false) => SendRequestAsync(sipRequest, null, null);
 
         /// <summary>
         /// Sends to the outbound proxy if given, else to the request URI: an IP address is a channel of

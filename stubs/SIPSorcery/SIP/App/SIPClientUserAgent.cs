@@ -13,7 +13,6 @@ namespace SIPSorcery.SIP.App
     {
         SIPCallDescriptor CallDescriptor { get; }
         SIPDialogue SIPDialogue { get; }
-        bool IsUACAnswered { get; }
     }
 
     public interface ISIPServerUserAgent
@@ -27,7 +26,7 @@ namespace SIPSorcery.SIP.App
     /// <summary>What a call is placed to and as.</summary>
     public class SIPCallDescriptor
     {
-        public string Username, Password, Uri, From, To, RouteSet, AuthUsername, ContentType, Content;
+        public string Username, Password, Uri, From, To, AuthUsername, ContentType, Content;
         public List<string> CustomHeaders;
         public SIPCallDirection CallDirection;
         public IPAddress MangleIPAddress;
@@ -37,7 +36,7 @@ namespace SIPSorcery.SIP.App
             List<string> customHeaders, string authUsername, SIPCallDirection callDirection, string contentType, string content,
             IPAddress mangleIPAddress)
         {
-            Username = username; Password = password; Uri = uri; From = from; To = to; RouteSet = routeSet;
+            Username = username; Password = password; Uri = uri; From = from; To = to;
             CustomHeaders = customHeaders; AuthUsername = authUsername; CallDirection = callDirection;
             ContentType = contentType; Content = content; MangleIPAddress = mangleIPAddress;
         }
@@ -92,7 +91,6 @@ namespace SIPSorcery.SIP.App
 
         public SIPCallDescriptor CallDescriptor { get; private set; }
         public SIPDialogue SIPDialogue { get; private set; }
-        public bool IsUACAnswered { get; private set; }
         /// <summary>The Replaces header of the INVITE (attended transfer), or null.</summary>
         internal string Replaces;
 
@@ -149,7 +147,6 @@ namespace SIPSorcery.SIP.App
                 };
                 SIPMessages.SendAck(_transport, _outboundProxy, invite, response, dialogue.RemoteTarget);
                 SIPDialogue = dialogue;
-                IsUACAnswered = true;
                 CallAnswered?.Invoke(this, response);
             }
             else CallFailed?.Invoke(this, response.ReasonPhrase, response);
