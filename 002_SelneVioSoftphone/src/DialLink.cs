@@ -69,8 +69,8 @@ public static class DialLink
 
         if (scheme is "sip" or "sips")
         {
-            // Everything after '?' (SIP headers) is dropped; only the address is kept.
-            var u = body.Split('?')[0].Trim();
+            // Everything after '?' (SIP headers) and ';' (URI parameters) is dropped; only the address is kept.
+            var u = body.Split('?')[0].Split(';')[0].Trim();
             if (u.Length == 0 || u.Any(char.IsWhiteSpace))
             {
                 return false;

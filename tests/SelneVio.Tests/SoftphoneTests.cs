@@ -165,6 +165,7 @@ public sealed class SoftphoneTests
         await a.Vm.PrimaryCommand.ExecuteAsync();
         await Until(() => a.Vm.IsError);
         Assert.Equal(("Transfer was refused: The endpoint rejected the REFER request.", b.Uri), (a.Vm.StatusText, a.Vm.DialText));
+        Assert.Equal((DialerMode.Transfer, PrimaryAction.Transfer), (a.Vm.Mode, a.Vm.PrimaryAction));
         Assert.True(toC.IsActive);
     });
 
@@ -361,7 +362,7 @@ public sealed class SoftphoneTests
         Assert.Equal(("Not a phone link: tel:12-ab", true), (a.Vm.StatusText, a.Vm.IsError));
 
         var ringing = Next<PhoneCall>(h => b.Vm.IncomingCall += h);
-        Assert.True(await a.Vm.OpenLinkAsync(b.Uri.Replace("@", "%40")));
+        Assert.True(await a.Vm.OpenLinkAsync(b.Uri.Replace("@", "%40") + ";transport=tcp"));
         Assert.Equal(b.Uri, a.Vm.PendingLink);
         await a.Vm.ConnectCommand.ExecuteAsync();
         Assert.Contains(a.User, (await ringing).RemoteParty);

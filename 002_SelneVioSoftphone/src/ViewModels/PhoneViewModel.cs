@@ -346,10 +346,14 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
                 break;
             case PrimaryAction.Transfer:
                 await TransferAsync();
-                // The mode is cleared only after TransferAsync returns. If it throws, the user
-                // stays in transfer mode with the number still typed and can try again.
-                _requestedMode = null;
-                RaiseDialer();
+                // The mode is cleared only once the transfer is accepted, which is when TransferAsync
+                // clears the box. After a refusal or a throw, the user stays in transfer mode with
+                // the number still typed and can try again.
+                if (DialText.Length == 0)
+                {
+                    _requestedMode = null;
+                    RaiseDialer();
+                }
                 break;
             case PrimaryAction.Call:
             case PrimaryAction.Redial:
