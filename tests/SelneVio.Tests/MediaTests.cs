@@ -84,7 +84,7 @@ public sealed class MediaTests : IDisposable
     }
 
     [Fact]
-    public async Task NoCommonCodec_FailsWithNegotiationError()
+    public async Task NoCommonCodecOrSrtpWithoutTls_FailsTheCallAtBothEnds()
     {
         await using var a = await SdkHarness.StartAsync("a", new MediaOptions { Codecs = [Codec.Pcmu] });
         await using var b = await SdkHarness.StartAsync("b", new MediaOptions { Codecs = [Codec.Pcma] });
@@ -92,6 +92,14 @@ public sealed class MediaTests : IDisposable
         var callA = await a.Client.DialAsync(b.Uri);
         var callB = await incoming;
         await Assert.ThrowsAsync<VoipNegotiationException>(() => callB.AcceptAsync());
+        await callA.StateAsync(CallState.Failed);
+
+        // Required SRTP on a UDP account: the answer fails before any media, and the caller still gets its final response.
+        await using var c = await SdkHarness.StartAsync("c", new MediaOptions { Srtp = SrtpPolicy.Required });
+        incoming = c.NextIncomingAsync();
+        callA = await a.Client.DialAsync(c.Uri);
+        var callC = await incoming;
+        await Assert.ThrowsAsync<VoipConfigurationException>(() => callC.AcceptAsync());
         await callA.StateAsync(CallState.Failed);
     }
 

@@ -179,7 +179,8 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
     private async Task ReceiveTransferNotifyAsync(SIPEndPoint local, SIPEndPoint remote, SIPRequest request)
     {
         var dialog = _transferDialog;
-        if (_transferNotify is null || dialog is null || _agent.Dialogue is not null || request.Method != SIPMethodsEnum.NOTIFY ||
+        var notify = _transferNotify;
+        if (notify is null || dialog is null || _agent.Dialogue is not null || request.Method != SIPMethodsEnum.NOTIFY ||
             request.Header.CallId != dialog.CallId || request.Header.From.FromTag != dialog.RemoteTag ||
             request.Header.To.ToTag != dialog.LocalTag ||
             !(request.Header.Event ?? "").StartsWith("refer", StringComparison.OrdinalIgnoreCase)) return;
@@ -187,7 +188,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         {
             var fields = line.Trim().Split(' ', 3);
             if (fields.Length >= 2 && fields[0].Equals("SIP/2.0", StringComparison.OrdinalIgnoreCase) &&
-                int.TryParse(fields[1], out var status) && status >= 200) _transferNotify.TrySetResult(status);
+                int.TryParse(fields[1], out var status) && status >= 200) notify.TrySetResult(status);
         }
         // The 200 OK is sent only for NOTIFYs that passed the checks above. Others return early,
         // so requests for other dialogs get no reply from this session.
@@ -224,10 +225,20 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             _audioBackend, _options.AllowEarlyMedia, Direction == CallDirection.Incoming, CallId);
         // The peer address is resolved before media starts so the media session knows the
         // signalling peer's address.
-        _media.SignallingPeer = await SignallingPeerAsync(cancellationToken).ConfigureAwait(false);
-        _media.StatsUpdated += (_, stats) => StatsUpdated?.Invoke(this, stats);
-        _media.Failed += (_, reason) => End(CallState.Failed, reason, TerminationReason.MediaFailed);
-        await _media.InitializeAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            _media.SignallingPeer = await SignallingPeerAsync(cancellationToken).ConfigureAwait(false);
+            _media.StatsUpdated += (_, stats) => StatsUpdated?.Invoke(this, stats);
+            _media.Failed += (_, reason) => End(CallState.Failed, reason, TerminationReason.MediaFailed);
+            await _media.InitializeAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A media session that did not finish initializing is not kept, so a retry builds a new one.
+            await _media.DisposeAsync().ConfigureAwait(false);
+            _media = null;
+            throw;
+        }
     }
 
     private async Task<System.Net.IPAddress?> SignallingPeerAsync(CancellationToken cancellationToken)
@@ -283,9 +294,10 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             End(CallState.Terminated, "Dial cancelled.", TerminationReason.Cancelled);
             throw;
         }
-        catch (Exception)
+        catch (Exception exception) when (exception is not VoipInvalidStateException)
         {
-            // Any other failure while dialling ends the call as Failed, reported as MediaFailed.
+            // Any other failure while dialling ends the call as Failed, reported as MediaFailed. A
+            // refused second dial or an ended call leaves the session as it is.
             End(CallState.Failed, "Could not start the SIP call.", TerminationReason.MediaFailed);
             throw;
         }
@@ -330,9 +342,12 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             // Failed handler below.
             throw;
         }
-        catch (Exception)
+        catch (Exception exception) when (exception is not VoipInvalidStateException)
         {
+            // A call that is already answered or ended is left as it is. Any other failure ends it,
+            // and an INVITE still waiting gets its final response.
             End(CallState.Failed, "Could not answer the incoming SIP call.", TerminationReason.Failed);
+            if (_server is { IsUASAnswered: false }) _server.Reject(SIPResponseStatusCodesEnum.InternalServerError, null);
             throw;
         }
         finally { _commands.Release(); }
