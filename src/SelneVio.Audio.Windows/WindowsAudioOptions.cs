@@ -26,11 +26,8 @@ public sealed class WindowsAudioOptions
     /// </summary>
     internal void Validate()
     {
-        int queue = CaptureQueueFrames;
-        if (queue is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(CaptureQueueFrames), "Must be between 1 and 100 frames.");
-        queue = PlaybackBufferFrames;
-        if (queue is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(PlaybackBufferFrames), "Must be between 1 and 100 frames.");
-        queue = DeviceBufferMilliseconds;
-        if (queue is < 20 or > 200) throw new ArgumentOutOfRangeException(nameof(DeviceBufferMilliseconds), "Must be between 20 and 200 milliseconds.");
+        if (CaptureQueueFrames is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(CaptureQueueFrames), "Must be between 1 and 100 frames.");
+        if (PlaybackBufferFrames is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(PlaybackBufferFrames), "Must be between 1 and 100 frames.");
+        if (DeviceBufferMilliseconds is < 20 or > 200) throw new ArgumentOutOfRangeException(nameof(DeviceBufferMilliseconds), "Must be between 20 and 200 milliseconds.");
     }
 }
