@@ -145,7 +145,7 @@ public sealed class WindowsAudioSession : IAudioSession, IAsyncDisposable
             var format = new WaveFormat(48000, 16, 1);
             const AudioClientStreamFlags flags = AudioClientStreamFlags.AutoConvertPcm | AudioClientStreamFlags.SrcDefaultQuality;
             // For example, 40 ms becomes 400,000 units.
-            long bufferDuration = _options.DeviceBufferMilliseconds * 10_000L; // MMDevice API uses 100 ns units.
+            long bufferDuration = _options.DeviceBufferMilliseconds * TimeSpan.TicksPerMillisecond; // MMDevice API uses 100 ns units.
             capture = _captureDevice.AudioClient;
             capture.Initialize(AudioClientShareMode.Shared, flags, bufferDuration, 0, format, Guid.Empty);
             activeDeviceId = _playbackDeviceId;
