@@ -90,17 +90,17 @@ public partial class App : Application
         var hover = new Microsoft.UI.Xaml.Media.SolidColorBrush(Mix(r, g, b, 255, 0.12));
         var press = new Microsoft.UI.Xaml.Media.SolidColorBrush(Mix(r, g, b, 0, 0.15));
         // White text is kept on the fill, which the contrast check has just cleared.
-        var onLight = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+        var onAccent = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
         foreach (var (key, brush) in new (string, Microsoft.UI.Xaml.Media.Brush)[]
         {
             ("ToggleSwitchFillOn", fill), ("ToggleSwitchFillOnPointerOver", hover), ("ToggleSwitchFillOnPressed", press),
             ("ToggleSwitchStrokeOn", fill), ("ToggleSwitchStrokeOnPointerOver", hover), ("ToggleSwitchStrokeOnPressed", press),
-            ("ToggleSwitchKnobFillOn", onLight), ("ToggleSwitchKnobFillOnPointerOver", onLight), ("ToggleSwitchKnobFillOnPressed", onLight),
+            ("ToggleSwitchKnobFillOn", onAccent), ("ToggleSwitchKnobFillOnPointerOver", onAccent), ("ToggleSwitchKnobFillOnPressed", onAccent),
             ("ToggleButtonBackgroundChecked", fill), ("ToggleButtonBackgroundCheckedPointerOver", hover), ("ToggleButtonBackgroundCheckedPressed", press),
-            ("ToggleButtonForegroundChecked", onLight), ("ToggleButtonForegroundCheckedPointerOver", onLight), ("ToggleButtonForegroundCheckedPressed", onLight),
+            ("ToggleButtonForegroundChecked", onAccent), ("ToggleButtonForegroundCheckedPointerOver", onAccent), ("ToggleButtonForegroundCheckedPressed", onAccent),
             ("ToggleButtonBorderBrushChecked", fill), ("ToggleButtonBorderBrushCheckedPointerOver", hover), ("ToggleButtonBorderBrushCheckedPressed", press),
             ("AccentButtonBackground", fill), ("AccentButtonBackgroundPointerOver", hover), ("AccentButtonBackgroundPressed", press),
-            ("AccentButtonForeground", onLight), ("AccentButtonForegroundPointerOver", onLight), ("AccentButtonForegroundPressed", onLight),
+            ("AccentButtonForeground", onAccent), ("AccentButtonForegroundPointerOver", onAccent), ("AccentButtonForegroundPressed", onAccent),
             ("SliderTrackValueFill", fill), ("SliderTrackValueFillPointerOver", hover), ("SliderTrackValueFillPressed", press),
             ("SliderThumbBackground", fill), ("SliderThumbBackgroundPointerOver", hover), ("SliderThumbBackgroundPressed", press),
         }) Resources[key] = brush;
