@@ -106,11 +106,10 @@ public sealed partial class DialerControl : UserControl
         // digits.
         if (e.Handled || ViewModel == null) return;
 
-        var focused = e.OriginalSource;
         // OriginalSource is the element that received the key. Text-entry controls insert the
         // character themselves, so a digit typed in the dial box is not also sent through the
         // view-model.
-        if (focused is TextBox or PasswordBox or NumberBox) return;
+        if (e.OriginalSource is TextBox or PasswordBox or NumberBox) return;
 
         // Handled is set only when the view-model accepts the digit, so rejected keys still reach
         // other handlers.
@@ -145,7 +144,7 @@ public sealed partial class DialerControl : UserControl
         {
             VirtualKey.Number3 => '#',
             VirtualKey.Number8 => '*',
-            _ => (char?)null,
+            _ => null,
         };
     }
 

@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
     // The missed calls count as seen while the history is in front.
     private void AcknowledgeMissedIfSeen()
     {
-        if ((Tabs.SelectedItem as PivotItem) == HistoryTab && ViewModel.HasMissed) ViewModel.AcknowledgeMissed();
+        if (Tabs.SelectedItem == HistoryTab && ViewModel.HasMissed) ViewModel.AcknowledgeMissed();
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
