@@ -284,7 +284,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
             await _agent.InitiateCallAsync(call, _media, (int)Math.Ceiling(_options.RingTimeout.TotalSeconds)).WaitAsync(cancellationToken).ConfigureAwait(false);
             // Remote failure events may already have ended the call during the INVITE, and that is
             // not an error here. Only disposal throws.
-            EnsureNotEndedUnlessRemoteFailure();
+            EnsureNotDisposed();
         }
         catch (OperationCanceledException)
         {
@@ -651,7 +651,7 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         if (_ended || _disposed) throw new VoipInvalidStateException("The call has ended.");
     }
 
-    private void EnsureNotEndedUnlessRemoteFailure()
+    private void EnsureNotDisposed()
     {
         if (_disposed) throw new ObjectDisposedException(nameof(SipsorceryCallSession));
     }
