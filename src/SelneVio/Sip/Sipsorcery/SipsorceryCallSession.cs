@@ -726,10 +726,10 @@ internal sealed class SipsorceryCallSession : ISipCallSession, IAsyncDisposable
         if (!rtpEvent.EndOfEvent) return;
         // The end packet is usually sent several times. Source, timestamp and event together
         // identify one tone, so the repeats are dropped.
-        var duplicate = (header.SyncSource, header.Timestamp, rtpEvent.EventID);
-        if (_lastDtmf is { } previous && previous.ssrc == duplicate.SyncSource &&
-            previous.timestamp == duplicate.Timestamp && previous.eventId == duplicate.EventID) return;
-        _lastDtmf = duplicate;
+        var tone = (header.SyncSource, header.Timestamp, rtpEvent.EventID);
+        if (_lastDtmf is { } previous && previous.ssrc == tone.SyncSource &&
+            previous.timestamp == tone.Timestamp && previous.eventId == tone.EventID) return;
+        _lastDtmf = tone;
         var digit = DecodeTone(rtpEvent.EventID);
         var clockRate = _media?.AudioRemoteTrack?.Capabilities
             .FirstOrDefault(format => format.Name() == "telephone-event").ClockRate() ?? 8000;
