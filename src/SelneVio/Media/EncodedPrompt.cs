@@ -15,7 +15,7 @@ internal sealed class EncodedPrompt
     /// <summary>
     /// 20 ms of 48 kHz PCM: 48000 / 50 = 960 samples per frame.
     /// </summary>
-    internal const int FrameSamples = 48_000 / 50;
+    internal const int FrameSamples = AudioPrompt.SampleRate / 50;
 
     private readonly AudioPrompt _prompt;
     private readonly AudioFormat _format;
@@ -85,7 +85,7 @@ internal sealed class EncodedPrompt
         // 960-sample buffer stays as silence.
         var length = Math.Clamp(prompt.Samples.Length - start, 0, FrameSamples);
         prompt.Samples.Span.Slice(start, length).CopyTo(source);
-        var frame = format.ClockRate == 48_000 ? source : Downsample(source, format.ClockRate);
+        var frame = format.ClockRate == AudioPrompt.SampleRate ? source : Downsample(source, format.ClockRate);
         // Opus is fed mono PCM even when it is offered as stereo.
         var channels = VoipAudioEncoder.GetPcmChannelCount(format);
         if (channels <= 1) return frame;
@@ -102,9 +102,9 @@ internal sealed class EncodedPrompt
     {
         // An integer ratio averages each group of samples: for 8 kHz the factor is 6, so 960
         // samples become 160.
-        if (rate > 0 && 48_000 % rate == 0)
+        if (rate > 0 && AudioPrompt.SampleRate % rate == 0)
         {
-            var factor = 48_000 / rate;
+            var factor = AudioPrompt.SampleRate / rate;
             var result = new short[frame.Length / factor];
             for (var index = 0; index < result.Length; index++)
             {
@@ -115,7 +115,7 @@ internal sealed class EncodedPrompt
             return result;
         }
         // Rates that do not divide 48 kHz use the general resampler.
-        return PcmResampler.Resample(frame, 48_000, rate);
+        return PcmResampler.Resample(frame, AudioPrompt.SampleRate, rate);
     }
 
     private void Encode()
