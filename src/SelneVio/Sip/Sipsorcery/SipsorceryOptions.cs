@@ -72,7 +72,6 @@ public sealed class SipsorceryOptions
 		if (NatDiscoveryTimeout <= TimeSpan.Zero || NatDiscoveryTimeout > TimeSpan.FromSeconds(30))
 			throw new ArgumentOutOfRangeException(nameof(NatDiscoveryTimeout),
 				"NAT discovery timeout must be greater than zero and at most 30 seconds.");
-		var parsedServer = default(SIPSorcery.Net.STUNUri);
 		foreach (var server in IceServers)
 		{
 			// The prefix check runs before STUNUri.TryParse, so a URI the parser would accept
@@ -82,7 +81,7 @@ public sealed class SipsorceryOptions
 				!server.Url.StartsWith("stuns:", StringComparison.OrdinalIgnoreCase) &&
 				!server.Url.StartsWith("turn:", StringComparison.OrdinalIgnoreCase) &&
 				!server.Url.StartsWith("turns:", StringComparison.OrdinalIgnoreCase)) ||
-				!SIPSorcery.Net.STUNUri.TryParse(server.Url, out parsedServer))
+				!SIPSorcery.Net.STUNUri.TryParse(server.Url, out _))
 				throw new ArgumentException($"'{server?.Url}' is not a valid stun:, turn: or turns: URI.", nameof(IceServers));
 			// TURN relays need credentials to allocate; a STUN entry may leave Username and
 			// Credential empty.
