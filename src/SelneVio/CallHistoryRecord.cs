@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace SelneVio;
 
 /// <summary>
-/// Denormalised snapshot of a finished (or in-flight) call persisted by <see cref="ICallHistoryStore"/>
-/// (REV-008, P3-W1-01).
+/// Denormalised snapshot of a finished (or in-flight) call persisted by <see cref="ICallHistoryStore"/>.
 /// </summary>
 /// <param name="CallId">The driver's call identifier; matches the <c>CallEventArgs.CallId</c> of the lifecycle events.</param>
 /// <param name="Direction">Inbound or outbound, fixed for the lifetime of a call.</param>

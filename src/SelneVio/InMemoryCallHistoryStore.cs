@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace SelneVio;
 
 /// <summary>
-/// Bounded, thread-safe in-memory history store with deterministic evict-oldest behaviour (REV-008, P3-W1-01).
+/// Bounded, thread-safe in-memory history store with deterministic evict-oldest behaviour.
 /// </summary>
 /// <remarks>
 /// Evicts the record with the earliest <see cref="CallHistoryRecord.EndedAt"/> when the cap is hit. Ties are

@@ -4,11 +4,11 @@ namespace SelneVio;
 
 /// <summary>
 /// Media statistics snapshot for an active call. Emitted by the driver on a fixed cadence and rolled up
-/// when the call ends (REV-008, P3-W1-01).
+/// when the call ends.
 /// </summary>
 /// <remarks>
 /// Bitrate inputs are bytes-per-interval rates (<c>BitrateInKbps = BytesReceived * 8 / intervalSeconds / 1000</c>).
-/// Round-trip may be <c>null</c> when the driver has no clock-sync measurement (per REV-008 design lock).
+/// Round-trip may be <c>null</c> when the driver has no clock-sync measurement.
 /// </remarks>
 public sealed record MediaStats
 {
