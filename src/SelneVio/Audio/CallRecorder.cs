@@ -72,7 +72,7 @@ internal sealed class CallRecorder : IDisposable
         // 320.
         var result = new short[frame48k.Length / Decimation];
         for (int i = 0; i < result.Length; i++)
-            result[i] = (short)((frame48k[i * 3] + frame48k[i * 3 + 1] + frame48k[i * 3 + 2]) / 3);
+            result[i] = (short)((frame48k[i * Decimation] + frame48k[i * Decimation + 1] + frame48k[i * Decimation + 2]) / Decimation);
         return result;
     }
 
