@@ -189,7 +189,7 @@ internal static class WaveDecoder
         // PCM 8-bit is unsigned (128 is silence); wider PCM is signed little-endian, shifted down to 16 bits.
         Pcm when bytes.Length == 1 => (bytes[0] - 128) << 8,
         Pcm when bytes.Length == 2 => BinaryPrimitives.ReadInt16LittleEndian(bytes),
-        Pcm when bytes.Length == 3 => (int)(bytes[0] | (bytes[1] << 8) | ((sbyte)bytes[2] << 16)) >> 8,
+        Pcm when bytes.Length == 3 => (bytes[0] | (bytes[1] << 8) | ((sbyte)bytes[2] << 16)) >> 8,
         Pcm => BinaryPrimitives.ReadInt32LittleEndian(bytes) >> 16,
         IeeeFloat when bytes.Length == 4 => FromFloat(BinaryPrimitives.ReadSingleLittleEndian(bytes)),
         IeeeFloat => FromFloat(BinaryPrimitives.ReadDoubleLittleEndian(bytes)),
