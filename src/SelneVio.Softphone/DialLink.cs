@@ -70,13 +70,13 @@ public static class DialLink
         if (scheme is "sip" or "sips")
         {
             // Everything after '?' (SIP headers) and ';' (URI parameters) is dropped; only the address is kept.
-            var u = body.Split('?')[0].Split(';')[0].Trim();
-            if (u.Length == 0 || u.Any(char.IsWhiteSpace))
+            var address = body.Split('?')[0].Split(';')[0].Trim();
+            if (address.Length == 0 || address.Any(char.IsWhiteSpace))
             {
                 return false;
             }
 
-            target = scheme + ":" + u;
+            target = scheme + ":" + address;
             return true;
         }
 
