@@ -126,8 +126,8 @@ public sealed class SettingsStore
         {
             // An account with no stored entry, or whose entry cannot be decrypted, comes back with
             // an empty password instead of failing the whole load.
-            account.Password = stored.ProtectedPasswords?.TryGetValue(account.Id, out var hex) == true
-                ? Unprotect(hex)
+            account.Password = stored.ProtectedPasswords?.TryGetValue(account.Id, out var protectedPassword) == true
+                ? Unprotect(protectedPassword)
                 : "";
             // A stored key that decrypts to an empty string is treated the same as a missing one
             // and becomes null.
