@@ -487,9 +487,9 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
             Settings.SetDevices(await Engine.GetAudioDevicesAsync());
             SyncActiveDevices();
         }
-        catch (SelneVioException first)
+        catch (SelneVioException ex)
         {
-            ShowError(first);
+            ShowError(ex);
         }
     }
 
@@ -979,11 +979,11 @@ public sealed class PhoneViewModel : ObservableObject, IAsyncDisposable
     public async Task<ProvisionedSetup> RedeemSetupAsync(string link, HttpClient http, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(http);
-        if (!SetupLink.TryParse(link, Engine.Branding, out var endpoint, out var deviceKey, out var error))
+        if (!SetupLink.TryParse(link, Engine.Branding, out var redeemUrl, out var token, out var error))
         {
             throw new InvalidOperationException(error);
         }
-        return await ProvisionedSetup.RedeemAsync(http, endpoint, deviceKey, cancellationToken);
+        return await ProvisionedSetup.RedeemAsync(http, redeemUrl, token, cancellationToken);
     }
 
     /// <summary>
