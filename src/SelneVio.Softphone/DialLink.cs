@@ -4,7 +4,7 @@ namespace SelneVio.Softphone;
 /// Parses a click-to-call link into the party it names: <c>tel:+33612345678</c>,
 /// <c>callto:alice</c> or <c>sip:alice@pbx</c>, including the escaped forms real links carry
 /// (<c>callto://%2B33612345678</c>, <c>tel:06%2012%2034%2056%2078</c>). The result is what
-/// <see cref="CallController.Dial"/> takes, so a link and the dial pad are one path.
+/// <see cref="SoftphoneEngine.DialAsync"/> takes, so a link and the dial pad are one path.
 /// </summary>
 /// <remarks>
 /// A click on a web page says "make a call", and that is all. No domain the user has not approved,

@@ -16,7 +16,7 @@ public sealed class SoftphoneEngineOptions
     /// </remarks>
     public required Action<Action> Dispatch { get; init; }
 
-    /// <summary>Where what the user chooses is remembered; defaults to <see langword="null"/>, which is the platform-appropriate per-user data directory partitioned by your <see cref="SoftphoneBranding.AppName"/> and <see cref="SoftphoneBranding.NamespaceWord"/>. Tests pass a temporary directory.</summary>
+    /// <summary>Where what the user chooses is remembered; defaults to <see langword="null"/>, which is a store in <see cref="SoftphoneBranding.DataDirectory"/>, or in the per-user data directory when the branding names none. Tests pass a temporary directory.</summary>
     public SettingsStore? Store { get; init; }
 
     /// <summary>Builds the client at <see cref="SoftphoneEngine.ConnectAsync"/>; see IClientHostFactory for what a replacement must preserve. Defaults to <see langword="null"/>: ClientHostFactory with the default agent string and this engine's history store.</summary>
@@ -31,7 +31,7 @@ public sealed class SoftphoneEngineOptions
     /// <summary>
     /// What the client built from these settings is called, looks like, and may offer. Null
     /// means the shared library's own softphone; a branded executable reads its own swapped
-    /// phone here (see <see cref="SoftphoneProfiles"/>).
+    /// phone here.
     /// </summary>
     public SoftphoneBranding? Branding { get; init; }
 }
