@@ -134,7 +134,7 @@ internal static class WaveDecoder
 
         // For example, 44100 source frames at 22050 Hz give 44100 * 48000 / 22050 = 96000 output
         // samples; the long product avoids int overflow.
-        var outputLength = frames * (long)OutputRate / sampleRate;
+        var outputLength = frames * OutputRate / sampleRate;
         if (outputLength is < 1 or > int.MaxValue)
             throw Invalid("The WAV audio is too short or too long to decode.");
         var resampler = new Resampler((int)sampleRate, new short[outputLength]);

@@ -335,7 +335,7 @@ internal sealed class SipsorceryMediaSession : RTPSession, IAsyncDisposable
             var pcm = new short[EncodedPrompt.FrameSamples];
             var start = _index * EncodedPrompt.FrameSamples;
             prompt.Samples.Span.Slice(start, Math.Min(pcm.Length, prompt.Samples.Length - start)).CopyTo(pcm);
-            byte[]? payload = null;
+            byte[]? payload;
             if (_encoded is null || !_encoded.TryGetFrame(_index, out payload)) payload = null;
             _played++;
             if (++_index >= _count)
